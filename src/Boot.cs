@@ -3,8 +3,6 @@ using Steamworks;
 using UnityEngine;
 using HarmonyLib;
 using InControl;
-using InControl.NativeProfile;
-using Coffee.UIExtensions;
 using CrawlOnline.Host;
 using CrawlOnline.UI;
 using CrawlOnline.Net;

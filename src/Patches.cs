@@ -9,8 +9,6 @@ using CrawlOnline.Host;
 using CrawlOnline.UI;
 using CrawlOnline.Client;
 using CrawlOnline.Dev;
-using InControl.NativeProfile;
-using Coffee.UIExtensions;
 
 namespace CrawlOnline
 {

@@ -281,22 +281,22 @@ namespace CrawlOnline.Client
                 int id = (int)r.VarU();
                 switch (type)
                 {
-                    case (byte)DefType.Geom:
+                    case (byte)DefKind.Geom:
                         m_geoms[id] = GeomDef.Read(r);
                         break;
-                    case (byte)DefType.Texture:
+                    case (byte)DefKind.Texture:
                         m_textureDefs[id] = TextureDef.Read(r);
                         m_textures.Remove(id);
                         break;
-                    case (byte)DefType.Shader:
+                    case (byte)DefKind.Shader:
                         m_shaderDefs[id] = NamedDef.Read(r, false);
                         m_shaders.Remove(id);
                         break;
-                    case (byte)DefType.Font:
+                    case (byte)DefKind.Font:
                         m_fontDefs[id] = NamedDef.Read(r, false);
                         m_fonts.Remove(id);
                         break;
-                    case (byte)DefType.Clip:
+                    case (byte)DefKind.Clip:
                         m_clipDefs[id] = NamedDef.Read(r, true);
                         m_clips.Remove(id);
                         break;

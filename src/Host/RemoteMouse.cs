@@ -7,6 +7,10 @@ namespace CrawlOnline.Host
     // without disturbing the game's single Input.mousePosition global.
     public static class RemoteMouse
     {
+        // The game's mouse-driven menu controller: index 8 of SystemInput.m_controllerInput
+        // (0-3 are pads, 4-7 keyboards).
+        public const eController VirtualPad = (eController)8;
+
         // Set while building/polling one remote client; mouse patches read this.
         public static NetGamepad Context;
 

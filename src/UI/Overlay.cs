@@ -113,7 +113,7 @@ namespace CrawlOnline.UI
             if (Online.IsClient)
             {
                 var c = Online.Client;
-                if (c.State == ClientState.Connecting) return "Connecting...  |  " + Plugin.CfgOverlayKey.Value + " - menu";
+                if (c.State == ClientSession.States.Connecting) return "Connecting...  |  " + Plugin.CfgOverlayKey.Value + " - menu";
                 // Rtt is in seconds, so 0.0834 shows as 83 ms.
                 return "ONLINE  |  host: " + c.HostName + "  |  " + Mathf.RoundToInt(c.Rtt * 1000) + " ms" + (c.Link.Relay ? " (Steam relay)" : "") + "  |  " + Plugin.CfgOverlayKey.Value + " - menu";
             }
@@ -299,7 +299,7 @@ namespace CrawlOnline.UI
         {
             var c = Online.Client;
             // While connecting, only the cancel option is shown; the details below are not drawn.
-            if (c.State == ClientState.Connecting)
+            if (c.State == ClientSession.States.Connecting)
             {
                 GUILayout.Label("Connecting...", s_title);
                 if (GUILayout.Button("Cancel", GUILayout.Height(28))) Online.Stop("cancelled");

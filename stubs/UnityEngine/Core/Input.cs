@@ -1,0 +1,151 @@
+// Stand-in for the Unity engine's Input and KeyCode: keys, mouse buttons and mouse position as the
+// launcher (the user's keyboard and mouse, as lines) reports them through StandInInput; a press is
+// latched at the start of the next frame (GetKeyDown true for that frame).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39,
+        LeftParen = 40, RightParen = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53, Alpha6 = 54, Alpha7 = 55,
+        Alpha8 = 56, Alpha9 = 57, Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63,
+        At = 64, LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108,
+        M = 109, N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119,
+        X = 120, Y = 121, Z = 122, LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126,
+        Delete = 127, Keypad0 = 256, Keypad1 = 257, Keypad2 = 258, Keypad3 = 259, Keypad4 = 260, Keypad5 = 261,
+        Keypad6 = 262, Keypad7 = 263, Keypad8 = 264, Keypad9 = 265, KeypadPeriod = 266, KeypadDivide = 267,
+        KeypadMultiply = 268, KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271, KeypadEquals = 272,
+        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Insert = 277, Home = 278, End = 279,
+        PageUp = 280, PageDown = 281, F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F6 = 287, F7 = 288,
+        F8 = 289, F9 = 290, F10 = 291, F11 = 292, F12 = 293, F13 = 294, F14 = 295, F15 = 296, Numlock = 300,
+        CapsLock = 301, ScrollLock = 302, RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306,
+        RightAlt = 307, LeftAlt = 308, RightCommand = 309, RightApple = 309, LeftCommand = 310, LeftApple = 310,
+        LeftWindows = 311, RightWindows = 312, AltGr = 313, Help = 315, Print = 316, SysReq = 317, Break = 318,
+        Menu = 319, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329,
+        JoystickButton0 = 330, JoystickButton1 = 331, JoystickButton2 = 332, JoystickButton3 = 333,
+        JoystickButton4 = 334, JoystickButton5 = 335, JoystickButton6 = 336, JoystickButton7 = 337,
+        JoystickButton8 = 338, JoystickButton9 = 339, JoystickButton10 = 340, JoystickButton11 = 341,
+        JoystickButton12 = 342, JoystickButton13 = 343, JoystickButton14 = 344, JoystickButton15 = 345,
+        JoystickButton16 = 346, JoystickButton17 = 347, JoystickButton18 = 348, JoystickButton19 = 349
+    }
+
+    // The launcher's side: what the user did since the last frame. Safe to call from another thread.
+    public static class StandInInput
+    {
+        public static void KeyDown(KeyCode key) { Input.__Queue(key, true); }
+        public static void KeyUp(KeyCode key) { Input.__Queue(key, false); }
+        public static void MouseDown(int button) { Input.__Queue(KeyCode.Mouse0 + button, true); }
+        public static void MouseUp(int button) { Input.__Queue(KeyCode.Mouse0 + button, false); }
+        // Pixels from the bottom-left corner, as Input.mousePosition.
+        public static void SetMouse(float x, float y) { lock (Input.s_lock) Input.s_mouse = new Vector3(x, y, 0f); }
+        public static void Scroll(float dy) { lock (Input.s_lock) Input.s_scrollPending += dy; }
+    }
+
+    public static class Input
+    {
+        internal static readonly object s_lock = new object();
+        static readonly List<KeyValuePair<KeyCode, bool>> s_queue = new List<KeyValuePair<KeyCode, bool>>();
+        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
+        internal static readonly List<KeyCode> s_downOrder = new List<KeyCode>();
+        internal static Vector3 s_mouse;
+        internal static float s_scrollPending;
+        static Vector2 s_scroll;
+        static string s_typed = "";
+
+        internal static void __Queue(KeyCode k, bool down) { lock (s_lock) s_queue.Add(new KeyValuePair<KeyCode, bool>(k, down)); }
+
+        // Start of frame: apply queued events; a key that already changed this frame keeps its
+        // later events for the next frame, so a press and release are seen in two frames.
+        internal static void __Latch()
+        {
+            lock (s_lock)
+            {
+                __ClearEdges();
+                var touched = new HashSet<KeyCode>();
+                int n = 0;
+                for (; n < s_queue.Count; n++)
+                {
+                    KeyCode k = s_queue[n].Key;
+                    if (touched.Contains(k)) break;
+                    touched.Add(k);
+                    if (s_queue[n].Value) { if (s_held.Add(k)) { s_down.Add(k); s_downOrder.Add(k); } }
+                    else if (s_held.Remove(k)) s_up.Add(k);
+                }
+                s_queue.RemoveRange(0, n);
+                s_scroll = new Vector2(0f, s_scrollPending);
+                s_scrollPending = 0f;
+                var sb = new System.Text.StringBuilder();
+                bool shift = s_held.Contains(KeyCode.LeftShift) || s_held.Contains(KeyCode.RightShift);
+                foreach (KeyCode k in s_downOrder)
+                {
+                    if (k >= KeyCode.A && k <= KeyCode.Z) sb.Append(shift ? char.ToUpperInvariant((char)k) : (char)k);
+                    else if ((int)k >= 32 && (int)k < 127) sb.Append((char)k);
+                    else if (k == KeyCode.Backspace) sb.Append('\b');
+                    else if (k == KeyCode.Return || k == KeyCode.KeypadEnter) sb.Append('\n');
+                }
+                s_typed = sb.ToString();
+            }
+        }
+
+        internal static void __ClearEdges() { s_down.Clear(); s_up.Clear(); s_downOrder.Clear(); s_typed = ""; s_scroll = Vector2.zero; }
+        // Keys pressed this frame in order (for the IMGUI key events).
+        internal static KeyCode[] __DownThisFrame { get { return s_downOrder.ToArray(); } }
+
+        public static bool GetKey(KeyCode key) { return s_held.Contains(key); }
+        public static bool GetKeyDown(KeyCode key) { return s_down.Contains(key); }
+        public static bool GetKeyUp(KeyCode key) { return s_up.Contains(key); }
+        public static bool GetKey(string name) { return GetKey(Parse(name)); }
+        public static bool GetKeyDown(string name) { return GetKeyDown(Parse(name)); }
+        public static bool GetKeyUp(string name) { return GetKeyUp(Parse(name)); }
+        static KeyCode Parse(string name)
+        {
+            string n = name.Trim().ToLowerInvariant();
+            switch (n)
+            {
+                case "space": return KeyCode.Space;
+                case "return": case "enter": return KeyCode.Return;
+                case "escape": return KeyCode.Escape;
+                case "up": return KeyCode.UpArrow;
+                case "down": return KeyCode.DownArrow;
+                case "left": return KeyCode.LeftArrow;
+                case "right": return KeyCode.RightArrow;
+                case "left shift": return KeyCode.LeftShift;
+                case "right shift": return KeyCode.RightShift;
+                case "tab": return KeyCode.Tab;
+                case "backspace": return KeyCode.Backspace;
+            }
+            if (n.Length == 1) return (KeyCode)n[0];
+            KeyCode k;
+            if (Enum.TryParse(name, true, out k)) return k;
+            throw new ArgumentException("Input Key named: " + name + " is unknown");
+        }
+
+        public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
+        public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
+        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
+        public static Vector3 mousePosition { get { lock (s_lock) return s_mouse; } }
+        public static Vector2 mouseScrollDelta { get { return s_scroll; } }
+        public static bool mousePresent { get { return true; } }
+        public static bool anyKey { get { return s_held.Count > 0; } }
+        public static bool anyKeyDown { get { return s_down.Count > 0; } }
+        public static string inputString { get { return s_typed; } }
+
+        // The default axes from the arrow keys and WASD (no smoothing).
+        public static float GetAxisRaw(string axisName)
+        {
+            switch (axisName)
+            {
+                case "Horizontal": return (GetKey(KeyCode.RightArrow) || GetKey(KeyCode.D) ? 1f : 0f) - (GetKey(KeyCode.LeftArrow) || GetKey(KeyCode.A) ? 1f : 0f);
+                case "Vertical": return (GetKey(KeyCode.UpArrow) || GetKey(KeyCode.W) ? 1f : 0f) - (GetKey(KeyCode.DownArrow) || GetKey(KeyCode.S) ? 1f : 0f);
+                case "Mouse ScrollWheel": return s_scroll.y;
+                default: throw new ArgumentException("Input Axis " + axisName + " is not setup.");
+            }
+        }
+        public static float GetAxis(string axisName) { return GetAxisRaw(axisName); }
+    }
+}
