@@ -188,8 +188,8 @@ namespace CrawlOnline.Dev
             // can be verified with the game held still.
             //   fakecursor 640 400
             Register("fakecursor", a => Host.HostCursors.DebugPlace(
-                99, new Vector2(float.Parse(a[1], CultureInfo.InvariantCulture),
-                                float.Parse(a[2], CultureInfo.InvariantCulture)), Color.red));
+                99, new Vector2(float.Parse(a[1], CultureInfo.InvariantCulture) / Screen.width,
+                                float.Parse(a[2], CultureInfo.InvariantCulture) / Screen.height), Color.red));
             Register("mouse", a => {
                 var inv = CultureInfo.InvariantCulture;
                 // Arguments are fractions of the screen: "mouse 0.5 0.5" at 1920x1080 sets the raw
