@@ -17,9 +17,10 @@ namespace CrawlOnline.UI
         const float Dur = 3.2f;
         static readonly Color32 Bg = new Color32(21, 17, 30, 255);
         /// <summary>
-        /// Negative means the splash has not been drawn yet.
+        /// Negative infinity means the splash has not been drawn yet (a key press early in the
+        /// run can move the start below zero).
         /// </summary>
-        static float s_start = -1f;
+        static float s_start = float.NegativeInfinity;
         static Texture2D s_logo, s_title, s_sub, s_url, s_white;
         static AudioSource s_audio;
         static bool s_done;
@@ -125,7 +126,7 @@ namespace CrawlOnline.UI
         {
             // The clock starts with the first draw call, not at Init:
             // first draw = animation/audio clock zero.
-            if (s_start < 0f)
+            if (float.IsNegativeInfinity(s_start))
             {
                 s_start = Time.realtimeSinceStartup;
                 if (s_audio != null) s_audio.Play();

@@ -67,14 +67,16 @@ public static class LauncherHost
     public static void Enqueue(string line) { s_lines.Enqueue(line); }
 
     // One frame: keys pressed last frame are released, the next queued line is applied, then
-    // the engine runs the frame.
+    // the engine runs the frame (`screen` prints after it, so even the first frame has a screen).
     public static void Frame()
     {
         foreach (KeyCode k in s_keysDown) StandInInput.KeyUp(k);
         s_keysDown.Clear();
         string line;
-        if (s_lines.TryDequeue(out line)) Apply(line);
+        bool screen = s_lines.TryDequeue(out line) && line.Trim() == "screen";
+        if (line != null && !screen) Apply(line);
         Engine.Frame();
+        if (screen) Apply(line);
     }
 
     // Applies one input line now and returns what it printed (null if nothing).
