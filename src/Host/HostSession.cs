@@ -355,9 +355,11 @@ namespace CrawlOnline.Host
                 bool hasMouse = m_reader.U8() != 0;
                 if (hasMouse && m_reader.Remaining >= 4)
                 {
-                    c.MousePos = new Vector2(m_reader.U16() / 65535f, m_reader.U16() / 65535f);
+                    Vector2 pos = new Vector2(m_reader.U16() / 65535f, m_reader.U16() / 65535f);
+                    // The guest repeats its pointer every packet in mouse mode; only a move restarts the idle clock.
+                    if (!c.MouseActive || pos != c.MousePos) c.MouseAt = Time.realtimeSinceStartup;
+                    c.MousePos = pos;
                     c.MouseActive = true;
-                    c.MouseAt = Time.realtimeSinceStartup;
                 }
                 else
                 {
