@@ -7,6 +7,7 @@ using CrawlOnline;
 using CrawlOnline.Client;
 using CrawlOnline.Host;
 using CrawlOnline.UI;
+using CrawlOnline.Util;
 using InControl;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -176,5 +177,144 @@ public class InputTests
             Assert.Contains("[Host] player 1 unassigned", InGame.Log);
         }
         finally { Cfg("CfgShowCursors").Value = true; End(g); }
+    }
+
+    static bool Out(LauncherProcess p, string text) { return Wait(() => p.Output.Contains(text)); }
+
+    [Fact]
+    public void GuestPredictsItsOwnPlayerShowsItsOwnCursorAndRumblesWithTheHostsMotors()
+    {
+        InGame.Ensure();
+        var h = new LauncherProcess("", null, Dev);
+        ConfigEntry<bool> vibration = Cfg("CfgClientVibration");
+        try
+        {
+            Assert.NotNull(h.WaitFor("main menu state MenuLoop"));
+            h.Command("host udp 27603");
+            Assert.NotNull(h.WaitFor("[Host] started"));
+            Online.JoinUdp("127.0.0.1", 27603);
+            Assert.True(Wait(() => Online.Client != null && Online.Client.State == ClientSession.States.Connected));
+            h.Command("toselect");
+            Assert.True(Out(h, "state CharacterSelect"));
+            Pad(InputControlType.Action1);
+            Assert.True(Out(h, "P2 assigned to Controller2"));
+            h.Command("press 0 action");
+            Assert.True(Out(h, "P1 assigned"));
+            h.Command("press 0 action");
+            Assert.True(Out(h, "spawned Adventurer P2"));
+
+            // Prediction: the own player runs ahead of the host's anchors and is reconciled with them. With
+            // Client.Vibration off, the spikes it runs into rumble nothing; on, the host's motor levels, then stop.
+            StandInPad pad = LauncherHost.Pads[0];
+            vibration.Value = false;
+            ClientPrediction pr = Online.Client.Prediction;
+            pad.Set(InputControlType.LeftStickRight, 1f);
+            bool led = false;
+            float felt = 0f;
+            Assert.True(Wait(() =>
+            {
+                Match m = Regex.Match(pr.Describe(), @"\[P1 predicting slot=0 lead=([\d.]+) .* n=(\d+)");
+                led |= m.Success && float.Parse(m.Groups[1].Value) >= 1f && int.Parse(m.Groups[2].Value) > 0;
+                felt = Math.Max(felt, pad.LeftMotor);
+                return led && h.Output.Contains("P2 took 1 damage from Spikes");
+            }));
+            pad.Set(InputControlType.LeftStickRight, 0f);
+            Assert.False(Wait(() => (felt = Math.Max(felt, pad.LeftMotor)) > 0f, 0.4));
+            vibration.Value = true;
+            Assert.True(Wait(() => (felt = Math.Max(felt, pad.LeftMotor)) > 0f && pad.LeftMotor == 0f));
+            Assert.Equal(0.5f, felt);
+            Assert.Equal(0f, pad.RightMotor);
+            Assert.Contains("P2 took 1 damage from Spikes, health 3", h.Output);
+
+            pad.Set(InputControlType.LeftStickLeft, 1f);
+            ClientPrediction.Enabled = false;
+            Assert.True(Wait(() => pr.Describe().Contains("[P1 off slot=0 lead=0.0"), 5));
+            ClientPrediction.Enabled = true;
+            pad.Set(InputControlType.LeftStickLeft, 0f);
+
+            // The guest's own pointer, tinted in its roster colour.
+            for (int px = 600; px <= 700; px += 20) { StandInInput.SetMouse(px, 300); InGame.Frames(1); }
+            GameObject own = Array.Find(Resources.FindObjectsOfTypeAll<GameObject>(), o => o != null && o.name == "Own Cursor");
+            Assert.True(own != null && own.activeSelf);
+            Assert.Equal(OwnPointer.MyColor.g, own.GetComponentInChildren<exSprite>().color.g, 3);
+            Assert.NotEqual(new Color(0.35f, 0.95f, 0.95f), OwnPointer.MyColor);
+        }
+        finally
+        {
+            vibration.Value = true;
+            ClientPrediction.Enabled = true;
+            LauncherHost.Pads[0].Set(InputControlType.LeftStickRight, 0f);
+            LauncherHost.Pads[0].Set(InputControlType.LeftStickLeft, 0f);
+            Online.Stop("test over");
+            End(h);
+        }
+    }
+
+    // Press counters: each queued press is its own edge, a counter that went back resyncs; the stick is
+    // scaled into the game's dead-zone range, a held direction bit giving full deflection.
+    [Fact]
+    public void VirtualPadDeliversQueuedPressesResyncsOnResetAndScalesIntoTheDeadZone()
+    {
+        InGame.Ensure();
+        var g = new NetGamepad("t", 0, 0, 0);
+        byte[] k = new byte[8];
+        Func<InputControlType, float> tick = t => { g.Update(1, 0.016f); g.Commit(1, 0.016f); return g.GetControl(t).Value; };
+        Func<string> presses = () => { string r = ""; for (int i = 0; i < 5; i++) r += tick(InputControlType.Action1); return r; };
+        k[4] = 5;
+        g.SetState(0, 0f, 0f, k);
+        Assert.Equal("00000", presses());
+        k[4] = 7;
+        g.SetState(0, 0f, 0f, k);
+        Assert.Equal("10100", presses());
+        k[4] = 3;
+        g.SetState(0, 0f, 0f, k);
+        Assert.Equal("00000", presses());
+        k[4] = 4;
+        g.SetState(0, 0f, 0f, k);
+        Assert.Equal("10000", presses());
+
+        SystemInput si = SystemInput.m_instance;
+        float lo = si.m_deadZoneLower, hi = si.m_deadZoneUpper;
+        g.SetState(0, 0.5f, 0f, k);
+        Assert.Equal(lo + 0.5f * (hi - lo), tick(InputControlType.LeftStickRight), 4);
+        g.SetState(0, 0f, 0f, k);
+        Assert.Equal(0f, tick(InputControlType.LeftStickRight));
+        g.SetState(2, 0f, 0f, k);
+        Assert.Equal(hi, tick(InputControlType.LeftStickRight), 4);
+        g.SetState(0, 0.9f, 0f, k);
+        Assert.Equal(lo + 0.45f * (hi - lo), tick(InputControlType.LeftStickRight), 4);
+    }
+
+    // The guest's ack window: the newest sequence and a bit per earlier one; an ack for a reused ring
+    // slot or a repeated ack counts nothing.
+    [Fact]
+    public void InputAcksTheNewestSequenceAndItsMaskOnceEach()
+    {
+        InGame.Ensure();
+        Assert.True(Online.StartHostUdp(27604));
+        try
+        {
+            HostSession h = Online.Host;
+            var c = new HostSession.Client();
+            for (uint s = 0; s < 2048; s++) c.Ring[s] = new HostSession.SentPacket { Seq = s < 50 ? s + 2048 : s };
+            var w = new ByteWriter();
+            Action<uint, ulong> ack = (newest, mask) =>
+            {
+                w.Reset(); w.U32(newest); w.U64(mask); w.U32(0); w.U32(1); w.U8(0);
+                BindingFlags f = BindingFlags.Instance | BindingFlags.NonPublic;
+                ((ByteReader)typeof(HostSession).GetField("m_reader", f).GetValue(h)).Set(w.Buffer, 0, w.Length);
+                typeof(HostSession).GetMethod("HandleInput", f).Invoke(h, new object[] { c });
+            };
+            ack(150, 0b101);
+            Assert.Equal(3, c.PacketsAcked);
+            Assert.True(c.Ring[150].Acked && c.Ring[149].Acked && c.Ring[147].Acked && !c.Ring[148].Acked);
+            ack(150, 1UL << 63 | 0b111);
+            Assert.Equal(5, c.PacketsAcked);
+            Assert.True(c.Ring[148].Acked && c.Ring[86].Acked && !c.Ring[85].Acked);
+            ack(50 + 2 * 2048, 0);
+            Assert.False(c.Ring[50].Acked);
+            Assert.Equal(5, c.PacketsAcked);
+        }
+        finally { Online.Stop("test over"); InGame.Frames(2); }
     }
 }
