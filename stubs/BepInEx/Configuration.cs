@@ -122,7 +122,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; private set; }
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
@@ -158,11 +157,6 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             return Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-        }
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
-        {
-            return Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
         }
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)

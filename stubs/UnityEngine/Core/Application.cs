@@ -7,37 +7,16 @@ using BigGustave;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13 }
     public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
 
     public static class Application
     {
         internal static bool s_focused = true;
-        static string s_persistent = Environment.CurrentDirectory;
-
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        internal static void __Log(string message, string stack, LogType type) { logMessageReceived?.Invoke(message, stack, type); }
 
         public static bool runInBackground { get; set; }
         // -1 = the platform's default; the launcher paces unset to 60 frames a second.
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isFocused { get { return s_focused; } }
-        public static bool isPlaying { get { return true; } }
-        public static bool isEditor { get { return false; } }
-        public static RuntimePlatform platform
-        {
-            get
-            {
-                if (OperatingSystem.IsWindows()) return RuntimePlatform.WindowsPlayer;
-                return OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-            }
-        }
-        public static string persistentDataPath { get { return s_persistent; } }
-        public static string dataPath { get { return Path.Combine(Environment.CurrentDirectory, "Game_Data"); } }
-        // The launcher points the save folder at its --dir.
-        public static void __SetPersistentDataPath(string dir) { s_persistent = dir; }
 
         public static void Quit() { Engine.QuitRequested = true; }
 
@@ -66,7 +45,6 @@ namespace UnityEngine
         {
             s_width = Math.Max(1, width); s_height = Math.Max(1, height); fullScreen = fullscreen;
         }
-        public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate) { SetResolution(width, height, fullscreen); }
     }
 
     public static class Cursor
@@ -78,14 +56,10 @@ namespace UnityEngine
     public static class QualitySettings
     {
         public static int vSyncCount { get; set; }
-        public static int antiAliasing { get; set; }
     }
 
     public static class RenderSettings
     {
         public static Material skybox { get; set; }
-        public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
-        public static bool fog { get; set; }
-        public static Color fogColor { get; set; } = Color.gray;
     }
 }

@@ -9,21 +9,17 @@ namespace UnityEngine
 {
     public static class Time
     {
-        internal static float s_time, s_unscaledTime, s_delta, s_unscaledDelta, s_smooth, s_fixedTime, s_levelLoad;
+        internal static float s_time, s_delta, s_unscaledDelta, s_smooth;
         internal static int s_frame;
         public static float time { get { return s_time; } }
-        public static float unscaledTime { get { return s_unscaledTime; } }
         public static float deltaTime { get { return s_delta; } }
         public static float unscaledDeltaTime { get { return s_unscaledDelta; } }
         public static float smoothDeltaTime { get { return s_smooth; } }
-        public static float fixedTime { get { return s_fixedTime; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get { return s_frame; } }
         public static float realtimeSinceStartup { get { return Engine.Now; } }
-        public static float timeSinceLevelLoad { get { return s_time - s_levelLoad; } }
     }
 
     public static class Engine
@@ -47,7 +43,6 @@ namespace UnityEngine
             s_lastFrame = now;
             Time.s_frame++;
             Time.s_unscaledDelta = raw;
-            Time.s_unscaledTime += raw;
             Time.s_delta = Math.Min(raw, Time.maximumDeltaTime) * Time.timeScale;
             Time.s_time += Time.s_delta;
             Time.s_smooth = Time.s_frame <= 1 ? Time.s_delta : Time.s_smooth + (Time.s_delta - Time.s_smooth) * 0.2f;
@@ -60,14 +55,12 @@ namespace UnityEngine
             for (int steps = 0; s_fixedAcc >= fdt && steps < 10; steps++)
             {
                 s_fixedAcc -= fdt;
-                Time.s_fixedTime += fdt;
                 RunMessage("FixedUpdate", true);
                 Rigidbody.__Step(fdt);
             }
             if (s_fixedAcc > fdt) s_fixedAcc = 0f;
 
             RunMessage("Update", true);
-            MonoBehaviour.__RunInvokes();
             RunTimed();
             Coroutine.__Resume(false);
             RunMessage("LateUpdate", false);
@@ -102,7 +95,7 @@ namespace UnityEngine
 
         public static void Quit() { MonoBehaviour.__Broadcast("OnApplicationQuit", null, false); }
 
-        // Focus gained or lost: Application.isFocused and OnApplicationFocus on every behaviour.
+        // Focus gained or lost: OnApplicationFocus on every behaviour.
         public static void SetFocus(bool focused)
         {
             if (Application.s_focused == focused) return;

@@ -18,10 +18,6 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, SceneManager.__ActiveHandle) { }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
         GameObject(string name, int scene)
         {
             this.name = name;
@@ -37,16 +33,12 @@ namespace UnityEngine
         public static GameObject __NewPrefab(string name) { return new GameObject(name, 0); }
 
         public Transform transform { get { return m_transform; } }
-        public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public string tag { get { return m_tag; } set { m_tag = value ?? "Untagged"; } }
-        public bool CompareTag(string tag) { return m_tag == tag; }
-        public bool isStatic { get; set; }
         public Scene scene { get { return new Scene(__scene); } }
         internal bool __InLoadedScene { get { return __scene != 0 && SceneManager.__IsLoaded(__scene); } }
 
         public bool activeSelf { get { return m_activeSelf; } }
-        public bool active { get { return activeInHierarchy; } set { SetActive(value); } }
         public bool activeInHierarchy
         {
             get
@@ -127,9 +119,6 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.__go = this;
             __components.Add(c);
-            foreach (RequireComponent rc in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type need in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
             var mb = c as MonoBehaviour;
             if (mb != null && activeInHierarchy)
             {
@@ -159,11 +148,6 @@ namespace UnityEngine
             return null;
         }
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in __components) if (c.GetType().Name == type && !c.__Destroyed) return c;
-            return null;
-        }
         public Component[] GetComponents(Type type)
         {
             var list = new List<Component>();
@@ -171,7 +155,6 @@ namespace UnityEngine
             return list.ToArray();
         }
         public T[] GetComponents<T>() { return Cast<T>(GetComponents(typeof(T))); }
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
         static T[] Cast<T>(Component[] a)
         {
@@ -191,7 +174,6 @@ namespace UnityEngine
                 InChildren(ch.gameObject, t, includeInactive, list, first);
             }
         }
-        public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             var list = new List<Component>();
@@ -200,7 +182,6 @@ namespace UnityEngine
         }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return (T)(object)GetComponentInChildren(typeof(T), includeInactive); }
-        public Component[] GetComponentsInChildren(Type type) { return GetComponentsInChildren(type, false); }
         public Component[] GetComponentsInChildren(Type type, bool includeInactive)
         {
             var list = new List<Component>();
@@ -209,7 +190,6 @@ namespace UnityEngine
         }
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return Cast<T>(GetComponentsInChildren(typeof(T), includeInactive)); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
 
         public Component GetComponentInParent(Type type)
         {
@@ -217,7 +197,6 @@ namespace UnityEngine
             return a.Length > 0 ? a[0] : null;
         }
         public T GetComponentInParent<T>() { return (T)(object)GetComponentInParent(typeof(T)); }
-        public Component[] GetComponentsInParent(Type type) { return GetComponentsInParent(type, false); }
         public Component[] GetComponentsInParent(Type type, bool includeInactive)
         {
             var list = new List<Component>();
@@ -225,38 +204,13 @@ namespace UnityEngine
                 if (includeInactive || t.gameObject.__ActiveChain) list.AddRange(t.gameObject.GetComponents(type));
             return list.ToArray();
         }
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return Cast<T>(GetComponentsInParent(typeof(T), includeInactive)); }
 
         // ---- messages ----
-        public void SendMessage(string methodName) { SendMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-        public void SendMessage(string methodName, object value) { SendMessage(methodName, value, SendMessageOptions.RequireReceiver); }
         public void SendMessage(string methodName, SendMessageOptions options) { SendMessage(methodName, null, options); }
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
             if (!Deliver(this, methodName, value) && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-        public void SendMessageUpwards(string methodName) { SendMessageUpwards(methodName, null, SendMessageOptions.RequireReceiver); }
-        public void SendMessageUpwards(string methodName, object value) { SendMessageUpwards(methodName, value, SendMessageOptions.RequireReceiver); }
-        public void SendMessageUpwards(string methodName, object value, SendMessageOptions options)
-        {
-            bool any = false;
-            for (Transform t = m_transform; t != null; t = t.parent) any |= Deliver(t.gameObject, methodName, value);
-            if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-        public void BroadcastMessage(string methodName) { BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-        public void BroadcastMessage(string methodName, object parameter) { BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver); }
-        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-        {
-            bool any = Broadcast(this, methodName, parameter);
-            if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("BroadcastMessage " + methodName + " has no receiver!");
-        }
-        static bool Broadcast(GameObject go, string m, object v)
-        {
-            bool any = Deliver(go, m, v);
-            foreach (Transform c in go.m_transform.__children.ToArray()) any |= Broadcast(c.gameObject, m, v);
-            return any;
         }
 
         // Every MonoBehaviour on the object (enabled or not) that has the method, of any
@@ -279,37 +233,6 @@ namespace UnityEngine
             return any;
         }
 
-        // ---- find ----
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in __AllLive<GameObject>())
-            {
-                if (!go.activeInHierarchy) continue;
-                if (name.Contains("/"))
-                {
-                    string path = name.TrimStart('/');
-                    string first = path.Split('/')[0];
-                    if (go.transform.parent != null || go.name != first) continue;
-                    if (path == first) return go;
-                    Transform t = go.transform.Find(path.Substring(first.Length + 1));
-                    if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                }
-                else if (go.name == name) return go;
-            }
-            return null;
-        }
-        public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            GameObject[] a = FindGameObjectsWithTag(tag);
-            return a.Length > 0 ? a[0] : null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (GameObject go in __AllLive<GameObject>()) if (go.activeInHierarchy && go.m_tag == tag) list.Add(go);
-            return list.ToArray();
-        }
 
         // ---- destruction and copies ----
         internal override void DestroyNow()

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine's Input and KeyCode: keys, mouse buttons and mouse position as the
 // launcher (the user's keyboard and mouse, as lines) reports them through StandInInput; a press is
 // latched at the start of the next frame (GetKeyDown true for that frame).
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -43,19 +42,14 @@ namespace UnityEngine
         public static void MouseUp(int button) { Input.__Queue(KeyCode.Mouse0 + button, false); }
         // Pixels from the bottom-left corner, as Input.mousePosition.
         public static void SetMouse(float x, float y) { lock (Input.s_lock) Input.s_mouse = new Vector3(x, y, 0f); }
-        public static void Scroll(float dy) { lock (Input.s_lock) Input.s_scrollPending += dy; }
     }
 
     public static class Input
     {
         internal static readonly object s_lock = new object();
         static readonly List<KeyValuePair<KeyCode, bool>> s_queue = new List<KeyValuePair<KeyCode, bool>>();
-        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
-        internal static readonly List<KeyCode> s_downOrder = new List<KeyCode>();
+        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>();
         internal static Vector3 s_mouse;
-        internal static float s_scrollPending;
-        static Vector2 s_scroll;
-        static string s_typed = "";
 
         internal static void __Queue(KeyCode k, bool down) { lock (s_lock) s_queue.Add(new KeyValuePair<KeyCode, bool>(k, down)); }
 
@@ -73,79 +67,20 @@ namespace UnityEngine
                     KeyCode k = s_queue[n].Key;
                     if (touched.Contains(k)) break;
                     touched.Add(k);
-                    if (s_queue[n].Value) { if (s_held.Add(k)) { s_down.Add(k); s_downOrder.Add(k); } }
-                    else if (s_held.Remove(k)) s_up.Add(k);
+                    if (s_queue[n].Value) { if (s_held.Add(k)) s_down.Add(k); }
+                    else s_held.Remove(k);
                 }
                 s_queue.RemoveRange(0, n);
-                s_scroll = new Vector2(0f, s_scrollPending);
-                s_scrollPending = 0f;
-                var sb = new System.Text.StringBuilder();
-                bool shift = s_held.Contains(KeyCode.LeftShift) || s_held.Contains(KeyCode.RightShift);
-                foreach (KeyCode k in s_downOrder)
-                {
-                    if (k >= KeyCode.A && k <= KeyCode.Z) sb.Append(shift ? char.ToUpperInvariant((char)k) : (char)k);
-                    else if ((int)k >= 32 && (int)k < 127) sb.Append((char)k);
-                    else if (k == KeyCode.Backspace) sb.Append('\b');
-                    else if (k == KeyCode.Return || k == KeyCode.KeypadEnter) sb.Append('\n');
-                }
-                s_typed = sb.ToString();
             }
         }
 
-        internal static void __ClearEdges() { s_down.Clear(); s_up.Clear(); s_downOrder.Clear(); s_typed = ""; s_scroll = Vector2.zero; }
-        // Keys pressed this frame in order (for the IMGUI key events).
-        internal static KeyCode[] __DownThisFrame { get { return s_downOrder.ToArray(); } }
+        internal static void __ClearEdges() { s_down.Clear(); }
 
         public static bool GetKey(KeyCode key) { return s_held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return s_down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return s_up.Contains(key); }
-        public static bool GetKey(string name) { return GetKey(Parse(name)); }
-        public static bool GetKeyDown(string name) { return GetKeyDown(Parse(name)); }
-        public static bool GetKeyUp(string name) { return GetKeyUp(Parse(name)); }
-        static KeyCode Parse(string name)
-        {
-            string n = name.Trim().ToLowerInvariant();
-            switch (n)
-            {
-                case "space": return KeyCode.Space;
-                case "return": case "enter": return KeyCode.Return;
-                case "escape": return KeyCode.Escape;
-                case "up": return KeyCode.UpArrow;
-                case "down": return KeyCode.DownArrow;
-                case "left": return KeyCode.LeftArrow;
-                case "right": return KeyCode.RightArrow;
-                case "left shift": return KeyCode.LeftShift;
-                case "right shift": return KeyCode.RightShift;
-                case "tab": return KeyCode.Tab;
-                case "backspace": return KeyCode.Backspace;
-            }
-            if (n.Length == 1) return (KeyCode)n[0];
-            KeyCode k;
-            if (Enum.TryParse(name, true, out k)) return k;
-            throw new ArgumentException("Input Key named: " + name + " is unknown");
-        }
 
         public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
         public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
         public static Vector3 mousePosition { get { lock (s_lock) return s_mouse; } }
-        public static Vector2 mouseScrollDelta { get { return s_scroll; } }
-        public static bool mousePresent { get { return true; } }
-        public static bool anyKey { get { return s_held.Count > 0; } }
-        public static bool anyKeyDown { get { return s_down.Count > 0; } }
-        public static string inputString { get { return s_typed; } }
-
-        // The default axes from the arrow keys and WASD (no smoothing).
-        public static float GetAxisRaw(string axisName)
-        {
-            switch (axisName)
-            {
-                case "Horizontal": return (GetKey(KeyCode.RightArrow) || GetKey(KeyCode.D) ? 1f : 0f) - (GetKey(KeyCode.LeftArrow) || GetKey(KeyCode.A) ? 1f : 0f);
-                case "Vertical": return (GetKey(KeyCode.UpArrow) || GetKey(KeyCode.W) ? 1f : 0f) - (GetKey(KeyCode.DownArrow) || GetKey(KeyCode.S) ? 1f : 0f);
-                case "Mouse ScrollWheel": return s_scroll.y;
-                default: throw new ArgumentException("Input Axis " + axisName + " is not setup.");
-            }
-        }
-        public static float GetAxis(string axisName) { return GetAxisRaw(axisName); }
     }
 }

@@ -76,7 +76,6 @@ namespace UnityEngine
             if (!Alive(obj)) return;
             obj.DestroyNow();
         }
-        public static void DestroyObject(Object obj) { Destroy(obj); }
 
         // Runs the objects Destroy queued this frame (end of frame).
         internal static void __FlushDestroyed()
@@ -151,18 +150,10 @@ namespace UnityEngine
         }
 
         // ---- instantiate ----
-        public static Object Instantiate(Object original) { return Clone(original, null, false, null, null); }
-        public static Object Instantiate(Object original, Transform parent) { return Instantiate(original, parent, false); }
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) { return Clone(original, parent, instantiateInWorldSpace, null, null); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return Clone(original, null, true, position, rotation); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) { return Clone(original, parent, true, position, rotation); }
+        public static Object Instantiate(Object original) { return Clone(original); }
         public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Instantiate((Object)original, parent); }
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Instantiate((Object)original, parent, worldPositionStays); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Instantiate((Object)original, position, rotation); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return (T)Instantiate((Object)original, position, rotation, parent); }
 
-        static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
+        static Object Clone(Object original)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original is Component c ? c.gameObject : null);
@@ -190,12 +181,9 @@ namespace UnityEngine
             var map = new Dictionary<Object, Object>();
             GameObject root = GameObject.__CloneHierarchy(srcGo, map);
             root.name = srcGo.name + "(Clone)";
-            // The copy keeps the original's world pose unless given a position, or a parent to
-            // keep its local pose under.
+            // The copy keeps the original's world pose.
             Transform rt = root.transform, st = srcGo.transform;
-            if (parent != null) rt.SetParent(parent, false);
-            if (pos.HasValue) { rt.position = pos.Value; rt.rotation = rot.Value; }
-            else if (parent == null || worldStays) { rt.position = st.position; rt.rotation = st.rotation; }
+            rt.position = st.position; rt.rotation = st.rotation;
             // Copy every component's fields now that all copies exist, then wake the copy.
             foreach (var kv in new List<KeyValuePair<Object, Object>>(map))
                 if (kv.Key is Component && !(kv.Key is Transform)) { CopyFields(kv.Key, kv.Value, map); kv.Value.OnCloned(kv.Key); }

@@ -18,11 +18,6 @@ namespace UnityEngine.SceneManagement
         SceneManager.SceneData Data { get { return SceneManager.__Data(m_Handle); } }
         public bool IsValid() { return Data != null; }
         public string name { get { return Data?.Name; } set { if (Data != null) Data.Name = value; } }
-        public string path { get { return Data != null ? Data.Path : null; } }
-        public int buildIndex { get { return Data != null ? Data.BuildIndex : -1; } }
-        public bool isLoaded { get { return Data != null; } }
-        public bool isDirty { get { return false; } }
-        public int rootCount { get { return GetRootGameObjects().Length; } }
         public GameObject[] GetRootGameObjects()
         {
             var list = new List<GameObject>();
@@ -31,7 +26,6 @@ namespace UnityEngine.SceneManagement
                     if (go.__scene == m_Handle && go.transform.parent == null) list.Add(go);
             return list.ToArray();
         }
-        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
         public static bool operator ==(Scene a, Scene b) { return a.m_Handle == b.m_Handle; }
         public static bool operator !=(Scene a, Scene b) { return a.m_Handle != b.m_Handle; }
         public bool Equals(Scene o) { return m_Handle == o.m_Handle; }
@@ -42,24 +36,21 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        internal sealed class SceneData { public int Handle; public string Name, Path; public int BuildIndex; }
+        internal sealed class SceneData { public int Handle; public string Name; }
 
         static readonly List<KeyValuePair<string, Action>> s_registered = new List<KeyValuePair<string, Action>>();
         static readonly List<SceneData> s_loaded = new List<SceneData>();
-        static readonly SceneData s_ddol = new SceneData { Handle = 1, Name = "DontDestroyOnLoad", Path = "DontDestroyOnLoad", BuildIndex = -1 };
+        static readonly SceneData s_ddol = new SceneData { Handle = 1, Name = "DontDestroyOnLoad" };
         static int s_nextHandle = 2, s_active, s_building;
 
         static SceneManager()
         {
             // The player starts in an unnamed scene until the game loads its first one.
-            var first = new SceneData { Handle = s_nextHandle++, Name = "", Path = "", BuildIndex = -1 };
+            var first = new SceneData { Handle = s_nextHandle++, Name = "" };
             s_loaded.Add(first);
             s_active = first.Handle;
         }
 
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
 
         internal static int __DontDestroyHandle { get { return s_ddol.Handle; } }
         // The scene new GameObjects go into: the one being built, else the active one.
@@ -79,43 +70,26 @@ namespace UnityEngine.SceneManagement
         }
 
         public static int sceneCount { get { return s_loaded.Count; } }
-        public static int sceneCountInBuildSettings { get { return s_registered.Count; } }
         public static Scene GetActiveScene() { return new Scene(s_active); }
         public static Scene GetSceneAt(int index)
         {
             if (index < 0 || index >= s_loaded.Count) throw new ArgumentException("Index out of range");
             return new Scene(s_loaded[index].Handle);
         }
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (SceneData d in s_loaded) if (d.Name == name || d.Path == name) return new Scene(d.Handle);
-            return new Scene(0);
-        }
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (SceneData d in s_loaded) if (d.BuildIndex == buildIndex) return new Scene(d.Handle);
-            return new Scene(0);
-        }
         public static bool SetActiveScene(Scene scene)
         {
             SceneData d = __Data(scene.handle);
             if (d == null || d == s_ddol) return false;
-            Scene old = GetActiveScene();
             s_active = d.Handle;
-            activeSceneChanged?.Invoke(old, scene);
             return true;
         }
         public static Scene CreateScene(string sceneName)
         {
             foreach (SceneData d in s_loaded)
                 if (d.Name == sceneName) throw new ArgumentException("A scene named '" + sceneName + "' already exists.");
-            var s = new SceneData { Handle = s_nextHandle++, Name = sceneName, Path = "", BuildIndex = -1 };
+            var s = new SceneData { Handle = s_nextHandle++, Name = sceneName };
             s_loaded.Add(s);
             return new Scene(s.Handle);
-        }
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (go != null && go.transform.parent == null && scene.IsValid()) go.__SetScene(scene.handle);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -145,17 +119,14 @@ namespace UnityEngine.SceneManagement
         {
             if (mode == LoadSceneMode.Single)
                 foreach (SceneData d in s_loaded.ToArray()) Unload(d);
-            var s = new SceneData { Handle = s_nextHandle++, Name = s_registered[index].Key, BuildIndex = index };
-            s.Path = "Assets/Scenes/" + s.Name + ".unity";
+            var s = new SceneData { Handle = s_nextHandle++, Name = s_registered[index].Key };
             s_loaded.Add(s);
             if (mode == LoadSceneMode.Single || s_loaded.Count == 1) s_active = s.Handle;
-            Time.s_levelLoad = Time.time;
             int prevBuilding = s_building;
             s_building = s.Handle;
             try { s_registered[index].Value?.Invoke(); }
             catch (Exception e) { Debug.LogException(e); }
             finally { s_building = prevBuilding; }
-            sceneLoaded?.Invoke(new Scene(s.Handle), mode);
         }
 
         static void Unload(SceneData d)
@@ -163,7 +134,6 @@ namespace UnityEngine.SceneManagement
             foreach (GameObject go in new Scene(d.Handle).GetRootGameObjects()) go.DestroyNow();
             s_loaded.Remove(d);
             if (s_active == d.Handle) s_active = s_loaded.Count > 0 ? s_loaded[0].Handle : 0;
-            sceneUnloaded?.Invoke(new Scene(d.Handle));
         }
 
         public static bool UnloadScene(Scene scene)
@@ -173,7 +143,5 @@ namespace UnityEngine.SceneManagement
             Unload(d);
             return true;
         }
-        public static bool UnloadScene(string sceneName) { return UnloadScene(GetSceneByName(sceneName)); }
-        public static bool UnloadScene(int sceneBuildIndex) { return UnloadScene(GetSceneByBuildIndex(sceneBuildIndex)); }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's audio: AudioClip (sample data in memory), AudioSource (play
 // state and a play position that advances with the frame clock, stopping at the clip's end unless
-// looping), AudioListener (global volume and pause) and the audio filters' settings. No sound is
+// looping), AudioListener (global pause) and the audio filters' settings. No sound is
 // produced.
 using System;
 using System.Collections.Generic;
@@ -44,14 +44,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            if (start < 0 || start > m_data.Length) return false;
-            Array.Clear(data, 0, data.Length);
-            Array.Copy(m_data, start, data, 0, Math.Min(data.Length, m_data.Length - start));
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour
@@ -62,11 +54,9 @@ namespace UnityEngine
         bool m_playing, m_paused;
         float m_time;
         float m_volume = 1f, m_pan;
-        readonly List<float> m_oneShots = new List<float>();   // seconds left of each one-shot
 
         public AudioClip clip { get; set; }
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public float pitch { get; set; } = 1f;
         public float volume { get { return m_volume; } set { m_volume = Mathf.Clamp01(value); } }
         public float panStereo { get { return m_pan; } set { m_pan = Mathf.Clamp(value, -1f, 1f); } }
@@ -77,7 +67,7 @@ namespace UnityEngine
         public bool ignoreListenerPause { get; set; }
         public bool ignoreListenerVolume { get; set; }
 
-        public bool isPlaying { get { return (m_playing && !m_paused) || m_oneShots.Count > 0; } }
+        public bool isPlaying { get { return m_playing && !m_paused; } }
 
         public float time
         {
@@ -95,19 +85,12 @@ namespace UnityEngine
             m_playing = true; m_paused = false;
             Track();
         }
-        public void Stop() { m_playing = false; m_paused = false; m_time = 0f; m_oneShots.Clear(); }
+        public void Stop() { m_playing = false; m_paused = false; m_time = 0f; }
         public void Pause() { if (m_playing) m_paused = true; }
         public void UnPause() { m_paused = false; }
-        public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip == null || !isActiveAndEnabled) return;
-            m_oneShots.Add(clip.length);
-            Track();
-        }
 
         void Track() { if (!s_active.Contains(this)) s_active.Add(this); }
-        protected internal override void OnCloned(Object original) { if (m_playing || m_oneShots.Count > 0) Track(); }
+        protected internal override void OnCloned(Object original) { if (m_playing) Track(); }
 
         // Called by the frame driver once a frame with the unscaled frame time.
         internal static void __Tick(float dt)
@@ -118,15 +101,13 @@ namespace UnityEngine
                 if (s == null || !s.enabled || !s.gameObject.activeInHierarchy) { if ((object)s != null) s.Stop(); s_active.RemoveAt(i); continue; }
                 if (AudioListener.pause && !s.ignoreListenerPause) continue;
                 s.Advance(dt);
-                if (!s.m_playing && s.m_oneShots.Count == 0) s_active.RemoveAt(i);
+                if (!s.m_playing) s_active.RemoveAt(i);
             }
         }
 
         void Advance(float dt)
         {
             float step = dt * Mathf.Abs(pitch);
-            for (int i = m_oneShots.Count - 1; i >= 0; i--)
-                if ((m_oneShots[i] -= step) <= 0f) m_oneShots.RemoveAt(i);
             if (!m_playing || m_paused) return;
             float len = clip != null ? clip.length : 0f;
             m_time += step;
@@ -138,8 +119,6 @@ namespace UnityEngine
 
     public sealed class AudioListener : Behaviour
     {
-        static float s_volume = 1f;
-        public static float volume { get { return s_volume; } set { s_volume = Mathf.Clamp01(value); } }
         public static bool pause { get; set; }
     }
 

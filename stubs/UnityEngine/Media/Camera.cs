@@ -35,14 +35,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera main
-        {
-            get
-            {
-                foreach (Camera c in allCameras) if (c.gameObject.CompareTag("MainCamera")) return c;
-                return null;
-            }
-        }
 
         public Rect pixelRect
         {
@@ -83,15 +75,6 @@ namespace UnityEngine
             return t.position + t.rotation * local;
         }
 
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Transform t = transform;
-            Vector3 local = Quaternion.Inverse(t.rotation) * (position - t.position);
-            float hw, hh;
-            HalfExtents(local.z, out hw, out hh);
-            if (hw == 0f || hh == 0f) return new Vector3(0.5f, 0.5f, local.z);
-            return new Vector3(local.x / (2f * hw) + 0.5f, local.y / (2f * hh) + 0.5f, local.z);
-        }
 
         public Vector3 ScreenToViewportPoint(Vector3 position)
         {
@@ -99,13 +82,7 @@ namespace UnityEngine
             return new Vector3((position.x - p.x) / p.width, (position.y - p.y) / p.height, position.z);
         }
 
-        public Vector3 ViewportToScreenPoint(Vector3 position)
-        {
-            Rect p = pixelRect;
-            return new Vector3(p.x + position.x * p.width, p.y + position.y * p.height, position.z);
-        }
 
         public Vector3 ScreenToWorldPoint(Vector3 position) { return ViewportToWorldPoint(ScreenToViewportPoint(position)); }
-        public Vector3 WorldToScreenPoint(Vector3 position) { return ViewportToScreenPoint(WorldToViewportPoint(position)); }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, GUIContent,
-// GUIUtility, Event). Nothing is drawn: each control drawn in the Repaint pass becomes a line of the
+// Stand-in for the Unity engine's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, GUIUtility,
+// Event). Nothing is drawn: each control drawn in the Repaint pass becomes a line of the
 // "screen" (StandInScreen.Lines), input controls numbered in draw order. A click or typing queued
 // by the launcher for control n is answered by that control in a MouseDown/KeyDown pass run before
 // the frame's Repaint; keys and mouse buttons pressed this frame get their own passes too.
@@ -32,7 +32,6 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static int keyboardControl { get; set; }
-        public static int hotControl { get; set; }
     }
 
     // What the launcher sees and drives: the last Repaint's controls and the queued clicks/typing.
@@ -92,32 +91,14 @@ namespace UnityEngine
             normal = Copy(other.normal); hover = Copy(other.hover); active = Copy(other.active); focused = Copy(other.focused);
         }
         static GUIStyleState Copy(GUIStyleState s) { return new GUIStyleState { textColor = s.textColor, background = s.background }; }
-
-        public static GUIStyle none { get { return new GUIStyle(); } }
     }
 
     public sealed class GUISkin : Object
     {
-        public Font font { get; set; }
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
-        public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter };
-        public GUIStyle window { get; set; } = new GUIStyle { name = "window", alignment = TextAnchor.UpperCenter };
         public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
         public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
-        public GUIStyle scrollView { get; set; } = new GUIStyle { name = "scrollview" };
-    }
-
-    public class GUIContent
-    {
-        public string text { get; set; } = "";
-        public Texture image { get; set; }
-        public string tooltip { get; set; } = "";
-        public GUIContent() { }
-        public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
-        public GUIContent(Texture image) { this.image = image; }
-        public static GUIContent none { get { return new GUIContent(); } }
     }
 
     public static class GUI
@@ -247,7 +228,7 @@ namespace UnityEngine
             return h;
         }
 
-        internal static Rect __Window(int id, Rect rect, WindowFunction func, string text, bool fit)
+        internal static Rect __Window(int id, Rect rect, WindowFunction func, string text)
         {
             __Record("window " + __Q(text) + At(rect));
             int line = s_pass == EventType.Repaint ? s_lines.Count - 1 : -1;
@@ -262,12 +243,11 @@ namespace UnityEngine
                 float h = __End(true);
                 matrix = m;
                 s_windowLine = prevLine;
-                if (fit) rect = new Rect(rect.x, rect.y, rect.width, h + 26f);
+                rect = new Rect(rect.x, rect.y, rect.width, h + 26f);
             }
             return rect;
         }
 
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { return __Window(id, clientRect, func, text, false); }
         public static void DragWindow() { DragWindow(new Rect(0f, 0f, 10000f, 10000f)); }
         public static void DragWindow(Rect position)
         {
@@ -276,10 +256,7 @@ namespace UnityEngine
             if (!l.Text.EndsWith(" (draggable)")) { l.Text += " (draggable)"; s_lines[s_windowLine] = l; }
         }
 
-        public static void Label(Rect position, string text) { Label(position, text, skin.label); }
         public static void Label(Rect position, string text, GUIStyle style) { __Record("label " + __Q(text) + At(position)); }
-        public static void Box(Rect position, string text) { Box(position, text, skin.box); }
-        public static void Box(Rect position, string text, GUIStyle style) { __Record("box " + __Q(text) + At(position)); }
         public static void DrawTexture(Rect position, Texture image) { __Record(Tex(image) + At(position) + Tint()); }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords)
         {
@@ -294,7 +271,7 @@ namespace UnityEngine
 
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
         {
-            return GUI.__Window(id, screenRect, func, text, true);
+            return GUI.__Window(id, screenRect, func, text);
         }
 
         public static void Label(string text, params GUILayoutOption[] options) { Label(text, GUI.skin.label, options); }
@@ -324,7 +301,6 @@ namespace UnityEngine
             return value;
         }
 
-        public static string TextField(string text, params GUILayoutOption[] options) { return TextField(text, -1, GUI.skin.textField, options); }
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) { return TextField(text, maxLength, GUI.skin.textField, options); }
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options)
         {
@@ -348,11 +324,8 @@ namespace UnityEngine
         }
 
         public static void Space(float pixels) { GUI.__Grow(pixels - 4f); }
-        public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { GUI.__Begin(true, null, options); }
         public static void EndHorizontal() { GUI.__End(false); }
-        public static void BeginVertical(params GUILayoutOption[] options) { GUI.__Begin(false, null, options); }
-        public static void EndVertical() { GUI.__End(false); }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options)
         {
             GUI.__Begin(false, "scroll view", options);

@@ -59,7 +59,6 @@ namespace UnityEngine
         public Texture Tex(int id) { Texture t; return Textures.TryGetValue(id, out t) ? t : null; }
         public Matrix4x4 Mat(int id) { Matrix4x4 m; return Matrices.TryGetValue(id, out m) ? m : Matrix4x4.identity; }
         public static Vector4 V(Color c) { return new Vector4(c.r, c.g, c.b, c.a); }
-        public static Color C(Vector4 v) { return new Color(v.x, v.y, v.z, v.w); }
     }
 
     public class Material : Object
@@ -103,28 +102,20 @@ namespace UnityEngine
         public bool HasProperty(string name) { return HasProperty(Shader.PropertyToID(name)); }
         public bool HasProperty(int nameID) { return shader != null && shader.__props.Contains(nameID); }
 
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public void SetColor(int nameID, Color value) { __sheet.Vectors[nameID] = PropertySheet.V(value); }
-        public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
-        public Color GetColor(int nameID) { return PropertySheet.C(__sheet.Vec(nameID)); }
-        public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
         public void SetVector(int nameID, Vector4 value) { __sheet.Vectors[nameID] = value; }
-        public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
         public Vector4 GetVector(int nameID) { return __sheet.Vec(nameID); }
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
         public void SetFloat(int nameID, float value) { __sheet.Floats[nameID] = value; }
-        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
         public float GetFloat(int nameID) { return __sheet.Float(nameID); }
         public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
         public void SetTexture(int nameID, Texture value) { __sheet.Textures[nameID] = value; }
         public Texture GetTexture(string name) { return GetTexture(Shader.PropertyToID(name)); }
         public Texture GetTexture(int nameID) { return __sheet.Tex(nameID); }
-        public void SetMatrix(string name, Matrix4x4 value) { SetMatrix(Shader.PropertyToID(name), value); }
         public void SetMatrix(int nameID, Matrix4x4 value) { __sheet.Matrices[nameID] = value; }
-        public Matrix4x4 GetMatrix(string name) { return GetMatrix(Shader.PropertyToID(name)); }
         public Matrix4x4 GetMatrix(int nameID) { return __sheet.Mat(nameID); }
 
         Vector4 ST(string name) { Vector4 v; return m_st.TryGetValue(Shader.PropertyToID(name), out v) ? v : new Vector4(1, 1, 0, 0); }
@@ -140,25 +131,11 @@ namespace UnityEngine
 
         public bool isEmpty { get { return __sheet.Empty; } }
         public void Clear() { __sheet.Clear(); }
-        public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
-        public void SetColor(int nameID, Color value) { __sheet.Vectors[nameID] = PropertySheet.V(value); }
-        public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
-        public Color GetColor(int nameID) { return PropertySheet.C(__sheet.Vec(nameID)); }
         public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
         public void SetVector(int nameID, Vector4 value) { __sheet.Vectors[nameID] = value; }
         public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
         public Vector4 GetVector(int nameID) { return __sheet.Vec(nameID); }
-        public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
         public void SetFloat(int nameID, float value) { __sheet.Floats[nameID] = value; }
-        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
         public float GetFloat(int nameID) { return __sheet.Float(nameID); }
-        public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
-        public void SetTexture(int nameID, Texture value) { __sheet.Textures[nameID] = value; }
-        public Texture GetTexture(string name) { return GetTexture(Shader.PropertyToID(name)); }
-        public Texture GetTexture(int nameID) { return __sheet.Tex(nameID); }
-        public void SetMatrix(string name, Matrix4x4 value) { SetMatrix(Shader.PropertyToID(name), value); }
-        public void SetMatrix(int nameID, Matrix4x4 value) { __sheet.Matrices[nameID] = value; }
-        public Matrix4x4 GetMatrix(string name) { return GetMatrix(Shader.PropertyToID(name)); }
-        public Matrix4x4 GetMatrix(int nameID) { return __sheet.Mat(nameID); }
     }
 }

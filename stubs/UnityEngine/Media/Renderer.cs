@@ -1,6 +1,6 @@
-// Stand-in for the Unity engine's Renderer, MeshRenderer, MeshFilter and Mesh: material slots
-// (an instance copy on first `material` get), property blocks, sorting, visibility (enabled, on an
-// active object, and on a layer some enabled camera draws), and mesh data (getters return copies).
+// Stand-in for the Unity engine's Renderer, MeshRenderer, MeshFilter and Mesh: material slots,
+// property blocks, sorting, visibility (enabled, on an active object, and on a layer some enabled
+// camera draws), and mesh data (getters return copies).
 using System;
 using System.Collections.Generic;
 
@@ -9,7 +9,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] m_mats = new Material[0];
-        List<Material> m_instances = new List<Material>();
         MaterialPropertyBlock m_block;
 
         public bool enabled { get; set; } = true;
@@ -38,27 +37,6 @@ namespace UnityEngine
             set { m_mats = value != null ? (Material[])value.Clone() : new Material[0]; }
         }
 
-        Material Instance(int i)
-        {
-            Material m = m_mats[i];
-            if (m == null || m_instances.Contains(m)) return m;
-            var copy = new Material(m) { name = m.name + " (Instance)" };
-            m_instances.Add(copy);
-            m_mats = (Material[])m_mats.Clone();
-            m_mats[i] = copy;
-            return copy;
-        }
-        public Material material
-        {
-            get { return m_mats.Length > 0 ? Instance(0) : null; }
-            set { sharedMaterial = value; }
-        }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < m_mats.Length; i++) Instance(i); return (Material[])m_mats.Clone(); }
-            set { sharedMaterials = value; }
-        }
-
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
             properties.Clear();
@@ -73,8 +51,6 @@ namespace UnityEngine
 
         protected internal override void OnCloned(Object original)
         {
-            // The copy shares the original's materials until it asks for its own.
-            m_instances = new List<Material>();
             MaterialPropertyBlock b = ((Renderer)original).m_block;
             m_block = null;
             if (b != null) SetPropertyBlock(b);
@@ -85,22 +61,7 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        Mesh m_mesh;
-        bool m_owned;
-
-        public Mesh sharedMesh { get { return m_mesh; } set { m_mesh = value; m_owned = false; } }
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_mesh == null) { m_mesh = new Mesh(); m_owned = true; }
-                else if (!m_owned) { m_mesh = Instantiate(m_mesh); m_owned = true; }
-                return m_mesh;
-            }
-            set { m_mesh = value; m_owned = true; }
-        }
-
-        protected internal override void OnCloned(Object original) { m_owned = false; }
+        public Mesh sharedMesh { get; set; }
     }
 
     public sealed class Mesh : Object

@@ -35,15 +35,6 @@ namespace UnityEngine
     {
         public string text { get; set; } = "";
         public Font font { get; set; }
-        public Material material { get; set; }
-        public int fontSize { get; set; }
-        public FontStyle fontStyle { get; set; }
-        public Vector2 pixelOffset { get; set; }
-        public float lineSpacing { get; set; } = 1f;
         public TextAnchor anchor { get; set; }
-        public TextAlignment alignment { get; set; }
-        public float tabSize { get; set; } = 4f;
-        public bool richText { get; set; } = true;
-        public Color color { get; set; } = Color.white;
     }
 }

@@ -62,13 +62,6 @@ namespace UnityEngine
             return t;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (__w == 0 || __h == 0) return new Color(0, 0, 0, 0);
-            x = Wrap(x, __w); y = Wrap(y, __h);
-            return __pix[y * __w + x];
-        }
-        int Wrap(int v, int n) { return wrapMode == TextureWrapMode.Clamp ? Mathf.Clamp(v, 0, n - 1) : ((v % n) + n) % n; }
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= __w || y >= __h) return;
@@ -86,19 +79,12 @@ namespace UnityEngine
             if (colors.Length != __pix.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, __pix, colors.Length);
         }
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors.Length != __pix.Length) throw new ArgumentException("Array size must be at least width*height");
-            for (int i = 0; i < colors.Length; i++) __pix[i] = From32(colors[i]);
-        }
 
         // No GPU copy to update.
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         // Reads from RenderTexture.active, or from the screen when none is active.
-        public void ReadPixels(Rect source, int destX, int destY) { ReadPixels(source, destX, destY, true); }
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             RenderTexture rt = RenderTexture.active;
@@ -148,7 +134,6 @@ namespace UnityEngine
             return new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
         }
         static byte B(float f) { return (byte)Math.Round(Mathf.Clamp01(f) * 255f); }
-        static Color From32(Color32 c) { return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f); }
     }
 
     public class RenderTexture : Texture
@@ -161,7 +146,6 @@ namespace UnityEngine
         public RenderTextureFormat format { get; set; }
 
         RenderTexture() { }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             __Resize(width, height);
@@ -173,7 +157,6 @@ namespace UnityEngine
 
         public bool Create() { m_created = true; return true; }
         public bool IsCreated() { return m_created; }
-        public void Release() { m_created = false; }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0,
             RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
