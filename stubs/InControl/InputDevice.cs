@@ -22,7 +22,6 @@ namespace InControl
         public InputDeviceStyle DeviceStyle { get; protected set; }
         public bool IsAttached { get; private set; }
         public ulong LastChangeTick { get; private set; }
-        public InputControl[] Controls { get { return m_controls; } }
 
         public InputDevice() : this("") { }
         public InputDevice(string name) : this(name, false) { }
@@ -93,12 +92,6 @@ namespace InControl
             if (devices.Contains(inputDevice)) return;
             devices.Add(inputDevice);
             inputDevice.OnAttached();
-        }
-
-        public static void DetachDevice(InputDevice inputDevice)
-        {
-            if (!devices.Remove(inputDevice)) return;
-            inputDevice.OnDetached();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

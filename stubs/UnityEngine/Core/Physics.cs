@@ -1,6 +1,6 @@
-// Stand-in for the Unity engine's physics parts: Collider/BoxCollider/SphereCollider (world
-// bounds from the transform), Rigidbody (velocity moves the body each fixed step; gravity when
-// useGravity; no collisions: there is no physics engine) and Physics casts, which hit nothing.
+// Stand-in for the Unity engine's physics parts: Collider/BoxCollider (world bounds from the
+// transform), Rigidbody (velocity moves the body each fixed step; gravity when useGravity; no
+// collisions: there is no physics engine) and Physics casts, which hit nothing.
 using System;
 using System.Collections.Generic;
 
@@ -42,27 +42,6 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         internal override Bounds LocalBox() { return new Bounds(center, size); }
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override Bounds LocalBox() { return new Bounds(center, Vector3.one * (radius * 2f)); }
-    }
-
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
-        internal override Bounds LocalBox()
-        {
-            Vector3 s = Vector3.one * (radius * 2f);
-            s[direction] = Math.Max(height, radius * 2f);
-            return new Bounds(center, s);
-        }
     }
 
     public class Rigidbody : Component

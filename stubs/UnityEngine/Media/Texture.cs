@@ -18,8 +18,8 @@ namespace UnityEngine
         internal int __w, __h;
         internal Color[] __pix = new Color[0];
 
-        public virtual int width { get { return __w; } set { throw new NotSupportedException("width is read-only"); } }
-        public virtual int height { get { return __h; } set { throw new NotSupportedException("height is read-only"); } }
+        public int width { get { return __w; } }
+        public int height { get { return __h; } }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 
@@ -151,9 +151,6 @@ namespace UnityEngine
             __Resize(width, height);
             this.depth = depth; this.format = format;
         }
-
-        public override int width { get { return __w; } set { __Resize(value, __h); m_created = false; } }
-        public override int height { get { return __h; } set { __Resize(__w, value); m_created = false; } }
 
         public bool Create() { m_created = true; return true; }
         public bool IsCreated() { return m_created; }
