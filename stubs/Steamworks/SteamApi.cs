@@ -69,7 +69,7 @@ namespace Steamworks
                 return true;
             });
             if (!found) response = EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist;
-            return Hub.PostResult(new LobbyEnter_t { m_ulSteamIDLobby = steamIDLobby.m_SteamID, m_EChatRoomEnterResponse = (uint)response });
+            return Hub.PostResult(new LobbyEnter_t { m_EChatRoomEnterResponse = (uint)response });
         }
 
         public static void LeaveLobby(CSteamID steamIDLobby)

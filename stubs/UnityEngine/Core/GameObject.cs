@@ -16,7 +16,6 @@ namespace UnityEngine
         string m_tag = "Untagged";
         internal int __scene;       // scene handle; 0 = none (a prefab)
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, SceneManager.__ActiveHandle) { }
         GameObject(string name, int scene)
         {
