@@ -141,7 +141,8 @@ public class UiTests
     {
         InGame.Ensure();
         MenuMain main = UnityEngine.Object.FindObjectOfType<MenuMain>();
-        Assert.Equal("ONLINE", main.m_menuMain.m_items[1].GetText());
+        // The entry's text follows the session a few times a second (ONLINE LOBBY while hosting).
+        Assert.True(InGame.Until(() => main.m_menuMain.m_items[1].GetText() == "ONLINE"), main.m_menuMain.m_items[1].GetText());
         Line("menu ONLINE");
         MenuPrompt prompt = SystemMenu.GetTopPrompt();
         Assert.Equal("Play online", prompt.m_textTitle.text);
