@@ -272,8 +272,10 @@ public class SteamTests : IDisposable
         {
             TextMesh panel = null;
             Engine.AdvanceClock(0.3f);
-            Assert.True(InGame.Until(() => (panel = FindPanel()) != null && panel.gameObject.activeInHierarchy));
-            Assert.Matches("ONLINE LOBBY.*\n.*P1  .*\n.*P2  waiting.*\n.*P3  waiting.*\n.*P4  waiting", panel.text);
+            // The panel's text follows the session a few times a second.
+            const string rows = "ONLINE LOBBY.*\n.*P1  .*\n.*P2  waiting.*\n.*P3  waiting.*\n.*P4  waiting";
+            InGame.Until(() => (panel = FindPanel()) != null && panel.gameObject.activeInHierarchy && System.Text.RegularExpressions.Regex.IsMatch(panel.text, rows));
+            Assert.Matches(rows, panel.text);
         }
         finally { Online.Stop("test over"); Engine.AdvanceClock(0.3f); InGame.Frames(2); }
         Assert.False(FindPanel() != null && FindPanel().gameObject.activeInHierarchy);
