@@ -306,8 +306,10 @@ public class SessionGuestTests : IClassFixture<HostProcess>
             int received = Run.Count(InGame.Log, "[Client] received texture hero_body_P1 16x16");
             m_host.P.Command("startgame 2");
             Assert.True(Run.Until(() => Run.Count(InGame.Log, "[Client] received texture hero_body_P1 16x16") > received, 10));
-            Texture2D got = UnityEngine.Object.FindObjectsOfType<Renderer>().Select(r => r.sharedMaterial != null ? r.sharedMaterial.mainTexture as Texture2D : null)
-                .FirstOrDefault(t => t != null && t.name == "hero_body_P1");
+            // The arrived texture goes onto the mirrored sprites once their material is next applied.
+            Texture2D got = null;
+            Run.Until(() => (got = UnityEngine.Object.FindObjectsOfType<Renderer>().Select(r => r.sharedMaterial != null ? r.sharedMaterial.mainTexture as Texture2D : null)
+                .FirstOrDefault(t => t != null && t.name == "hero_body_P1")) != null, 10);
             Assert.NotNull(got);
             Color p1 = SystemPlayers.Colour(0);
             Color32[] want = GameContent.TexBody.GetPixels().Select(c => (Color32)(c.a > 0f && c.r >= 0.99f && c.g >= 0.99f && c.b >= 0.99f ? new Color(p1.r, p1.g, p1.b, c.a) : c)).ToArray();

@@ -38,6 +38,7 @@ public class SystemInput : Singleton<SystemInput>
     public float m_deadZoneUpper = 0.9f;
     public Vector2 m_mousePositionRaw;
     public Vector2 m_mousePositionPrev;
+    Vector2 m_mouseHardware = new Vector2(float.NaN, float.NaN);
     public float m_mouseMovedAt = -100f;
     public bool m_mouseMode;
     public float m_mouseCursorHideTime = 2f;
@@ -122,8 +123,9 @@ public class SystemInput : Singleton<SystemInput>
             m_inputDown.Value |= m_controllerInput[c].m_inputDown.Value;
             m_inputUp.Value |= m_controllerInput[c].m_inputUp.Value;
         }
-        Vector3 mp = Input.mousePosition;
-        m_mousePositionRaw = new Vector2(mp.x, mp.y);
+        // The raw position follows the hardware mouse when it moves (and keeps a value set in between).
+        Vector2 mp = Input.mousePosition;
+        if (mp != m_mouseHardware) { m_mouseHardware = mp; m_mousePositionRaw = mp; }
     }
 
     static float Val(InputDevice d, InputControlType t) { InputControl c = d.GetControl(t); return c != null ? c.Value : 0f; }
