@@ -203,27 +203,32 @@ public class InputTests
             h.Command("press 0 action");
             Assert.True(Out(h, "spawned Adventurer P2"));
 
-            // Prediction: the own player runs ahead of the host's anchors and is reconciled with them. With
-            // Client.Vibration off, the spikes it runs into rumble nothing; on, the host's motor levels, then stop.
+            // Prediction: the own player runs ahead of the host's anchors and is reconciled with them. The spikes
+            // it runs into rumble the host's motor levels, then stop; with Client.Vibration off the next hit rumbles nothing.
             StandInPad pad = LauncherHost.Pads[0];
-            vibration.Value = false;
             ClientPrediction pr = Online.Client.Prediction;
-            pad.Set(InputControlType.LeftStickRight, 1f);
-            bool led = false;
-            float felt = 0f;
+            pad.Set(InputControlType.LeftStickLeft, 1f);
             Assert.True(Wait(() =>
             {
                 Match m = Regex.Match(pr.Describe(), @"\[P1 predicting slot=0 lead=([\d.]+) .* n=(\d+)");
-                led |= m.Success && float.Parse(m.Groups[1].Value) >= 1f && int.Parse(m.Groups[2].Value) > 0;
-                felt = Math.Max(felt, pad.LeftMotor);
-                return led && h.Output.Contains("P2 took 1 damage from Spikes");
-            }));
+                return m.Success && float.Parse(m.Groups[1].Value) >= 1f && int.Parse(m.Groups[2].Value) > 0;
+            }), pr.Describe());
+            pad.Set(InputControlType.LeftStickLeft, 0f);
+            pad.Set(InputControlType.LeftStickRight, 1f);
+            float felt = 0f;
+            Assert.True(Wait(() => (felt = Math.Max(felt, pad.LeftMotor)) >= 0f && h.Output.Contains("P2 took 1 damage from Spikes")));
             pad.Set(InputControlType.LeftStickRight, 0f);
-            Assert.False(Wait(() => (felt = Math.Max(felt, pad.LeftMotor)) > 0f, 0.4));
-            vibration.Value = true;
             Assert.True(Wait(() => (felt = Math.Max(felt, pad.LeftMotor)) > 0f && pad.LeftMotor == 0f));
             Assert.Equal(0.5f, felt);
             Assert.Equal(0f, pad.RightMotor);
+            vibration.Value = false;
+            pad.Vibrate(0f, 0f);
+            felt = 0f;
+            int hits = Regex.Matches(h.Output, "damage from Spikes").Count;
+            Assert.True(Wait(() => (felt = Math.Max(felt, pad.LeftMotor)) >= 0f && Regex.Matches(h.Output, "damage from Spikes").Count > hits));
+            InGame.Frames(10);
+            Assert.Equal(0f, Math.Max(felt, pad.LeftMotor));
+            vibration.Value = true;
             Assert.Contains("P2 took 1 damage from Spikes, health 3", h.Output);
 
             pad.Set(InputControlType.LeftStickLeft, 1f);
