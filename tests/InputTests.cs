@@ -225,7 +225,17 @@ public class InputTests
             pad.Vibrate(0f, 0f);
             felt = 0f;
             int hits = Regex.Matches(h.Output, "damage from Spikes").Count;
-            Assert.True(Wait(() => (felt = Math.Max(felt, pad.LeftMotor)) >= 0f && Regex.Matches(h.Output, "damage from Spikes").Count > hits));
+            // Stepping to and fro over the spikes until the next hit.
+            Assert.True(Wait(() =>
+            {
+                bool right = DateTime.UtcNow.Ticks / 3000000 % 2 == 0;
+                pad.Set(InputControlType.LeftStickRight, right ? 1f : 0f);
+                pad.Set(InputControlType.LeftStickLeft, right ? 0f : 1f);
+                felt = Math.Max(felt, pad.LeftMotor);
+                return Regex.Matches(h.Output, "damage from Spikes").Count > hits;
+            }));
+            pad.Set(InputControlType.LeftStickRight, 0f);
+            pad.Set(InputControlType.LeftStickLeft, 0f);
             InGame.Frames(10);
             Assert.Equal(0f, Math.Max(felt, pad.LeftMotor));
             vibration.Value = true;
