@@ -61,7 +61,12 @@ public class SteamTests : IDisposable
 
     static string Prompt(LauncherProcess p, string text) { return Regex.Match(WaitScreen(p, text), "prompt .*").Value; }
 
-    static string LobbyId(LauncherProcess p) { return Regex.Match(p.WaitFor("[Host] Steam lobby "), @"lobby (\d+)").Groups[1].Value; }
+    static string LobbyId(LauncherProcess p)
+    {
+        string line = p.WaitFor("[Host] Steam lobby ");
+        Assert.True(line != null, p.Output);
+        return Regex.Match(line, @"lobby (\d+)").Groups[1].Value;
+    }
 
     Dictionary<string, string> Lobby(string id)
     {
