@@ -56,7 +56,13 @@ sealed class LauncherProcess : IDisposable
     public void Send(string line) { m_process.StandardInput.WriteLine(line); m_process.StandardInput.Flush(); }
 
     // Writes a debug console command file (Debug.DevCommands must be on).
-    public void Command(string text) { File.WriteAllText(Path.Combine(Dir, "BepInEx", "crawlonline_cmd.txt"), text + "\n"); }
+    // Written beside it and moved in, so the console never reads it half written.
+    public void Command(string text)
+    {
+        string file = Path.Combine(Dir, "BepInEx", "crawlonline_cmd.txt");
+        File.WriteAllText(file + ".tmp", text + "\n");
+        File.Move(file + ".tmp", file, true);
+    }
 
     public string Output { get { lock (m_out) return string.Join("\n", m_out); } }
 
