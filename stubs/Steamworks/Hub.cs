@@ -81,10 +81,13 @@ namespace Steamworks
             s_lobbyList.Clear();
         }
 
-        public static List<ulong> UserIds()
+        public static List<ulong> UserIds() { return Ids("users"); }
+
+        // The ids of the files in one of the folder's subfolders (users, lobbies).
+        static List<ulong> Ids(string folder)
         {
             List<ulong> ids = new List<ulong>();
-            foreach (string f in Directory.GetFiles(Path.Combine(s_dir, "users"), "*.txt"))
+            foreach (string f in Directory.GetFiles(Path.Combine(s_dir, folder), "*.txt"))
             {
                 ulong id;
                 if (ulong.TryParse(Path.GetFileNameWithoutExtension(f), out id)) ids.Add(id);
@@ -179,16 +182,7 @@ namespace Steamworks
 
         static string LobbyFile(ulong id) { return Path.Combine(s_dir, "lobbies", id + ".txt"); }
 
-        public static List<ulong> LobbyIds()
-        {
-            List<ulong> ids = new List<ulong>();
-            foreach (string f in Directory.GetFiles(Path.Combine(s_dir, "lobbies"), "*.txt"))
-            {
-                ulong id;
-                if (ulong.TryParse(Path.GetFileNameWithoutExtension(f), out id)) ids.Add(id);
-            }
-            return ids;
-        }
+        public static List<ulong> LobbyIds() { return Ids("lobbies"); }
 
         // A lobby id: universe 1, account type chat, instance flag "lobby", and a free account number.
         public static ulong NewLobbyId()
