@@ -107,7 +107,8 @@ public static class LauncherHost
                 case "type":
                     // Everything after the number is the text, spaces included.
                     int n = int.Parse(a[0]);
-                    StandInScreen.Type(n, rest.Length > a[0].Length ? rest.Substring(a[0].Length + 1) : "");
+                    string typed = line.TrimStart().Substring(sp + 1).TrimStart();
+                    StandInScreen.Type(n, typed.Length > a[0].Length ? typed.Substring(a[0].Length + 1) : "");
                     break;
                 case "menu":
                     if (!GameStandIn.ChooseMenuItem(rest)) output = "no menu item \"" + rest + "\"";
