@@ -211,6 +211,34 @@ public class WireTests
         Assert.True(b.CanMove && b.MoveFree && b.Paused);
     }
 
+    [Fact]
+    public void MirroredCameraAddsOnlyImageEffects()
+    {
+        // The camera's effect list names the game's image effect and a component that is none.
+        var fx = new ByteWriter(64);
+        fx.U8(2);
+        fx.Str(typeof(PixelEffect).FullName); fx.Bool(true); fx.U8(1);
+        fx.Str("m_intensity"); FxCodec.WriteValue(fx, FxCodec.TFloat, 0.5f, null, null);
+        fx.Str(typeof(LevelController).FullName); fx.Bool(true); fx.U8(0);
+        var cam = new HostEntity(1, 3);
+        Fill(cam.State);
+        ((CameraState)cam.State).Fx = fx.ToArray();
+        for (int f = 1; f < cam.State.FieldCount; f++) cam.Mark(f, 1);
+        var w = new ByteWriter(256);
+        Record(w, cam, 2);
+        var mirror = new SceneMirror();
+        try
+        {
+            mirror.ReadRecords(new ByteReader(w.Buffer, 0, w.Length), 1);
+            mirror.Apply();
+            Camera c;
+            Assert.True(mirror.TryGetCamera(1, out c));
+            Assert.Equal(0.5f, c.GetComponent<PixelEffect>().m_intensity);
+            Assert.Null(c.GetComponent<LevelController>());
+        }
+        finally { mirror.Dispose(); }
+    }
+
     enum Mode { Off, Soft, Hard }
 
     [Fact]

@@ -139,8 +139,9 @@ namespace CrawlOnline.Client
         }
 
         /// Map a window-pixel position from the local window into host-virtual normalized
-        /// coordinates and host pixels, accounting for the host's aspect and this
-        /// client's letterbox. Positions outside the letterbox are clamped to its edge.
+        /// coordinates, and into the window pixels of that point on the mirror's letterboxed
+        /// cameras (what their ScreenToWorldPoint takes), accounting for the host's aspect and
+        /// this client's letterbox. Positions outside the letterbox are clamped to its edge.
         public void PointerToHost(Vector2 local, out Vector2 px, out Vector2 norm)
         {
             Rect l = m_letterbox;
@@ -331,7 +332,7 @@ namespace CrawlOnline.Client
                 {
                     if (!m_entities.TryGetValue(id, out e) || e.Kind != kind)
                     {
-                        if (e != null) DestroyPuppet(e);
+                        if (e != null) { DestroyPuppet(e); e.Dirty = 0; }
                         e = new Entity { Id = id, Kind = kind, State = EntityState.Create(kind) };
                         e.FieldTick = new int[e.State.FieldCount];
                         m_entities[id] = e;
@@ -947,7 +948,7 @@ namespace CrawlOnline.Client
                     {
                         Type t = FindType(fxList[i].Type);
                         MonoBehaviour c = null;
-                        if (t != null && typeof(MonoBehaviour).IsAssignableFrom(t))
+                        if (t != null && FxCodec.IsImageEffect(t))
                         {
                             try { c = (MonoBehaviour)p.GO.AddComponent(t); }
                             catch (Exception ex) { Plugin.Log.LogWarning("[Client] cannot add effect " + fxList[i].Type + ": " + ex.Message); }
@@ -1003,7 +1004,7 @@ namespace CrawlOnline.Client
                     FieldInfo fi = null;
                     for (Type ty = t; ty != null && fi == null; ty = ty.BaseType)
                         fi = ty.GetField(kv.Key, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
-                    if (fi == null) continue;
+                    if (fi == null || Array.IndexOf(FxCodec.GetFields(t), fi) < 0) continue;
                     try
                     {
                         object v = kv.Value;
