@@ -249,7 +249,7 @@ namespace CrawlOnline.UI
                 int port;
                 // Same 1..65535 range as the host port, written as its negation.
                 if (!int.TryParse(s_port, out port) || port <= 0 || port > 65535) Online.LastError = "Invalid port";
-                else if (string.IsNullOrEmpty(s_address)) Online.LastError = "Enter the host address";
+                else if (string.IsNullOrWhiteSpace(s_address)) Online.LastError = "Enter the host address";
                 else { Plugin.CfgLastAddress.Value = s_address.Trim(); Online.JoinUdp(s_address.Trim(), port); }
             }
             GUILayout.EndHorizontal();
