@@ -23,15 +23,21 @@ public sealed class UdpTransport : ITransport {
 		m_socket.Bind(new IPEndPoint(IPAddress.Any, bindPort));
 		LocalPort = ((IPEndPoint)m_socket.LocalEndPoint).Port;
 		if (!m_isHost) {
-			IPAddress address;
-			if (!IPAddress.TryParse(hostAddress, out address)) {
-				IPAddress[] all = Dns.GetHostAddresses(hostAddress);
-				address = null;
-				foreach (IPAddress candidate in all)
-					if (candidate.AddressFamily == AddressFamily.InterNetwork) { address = candidate; break; }
-				if (address == null) throw new Exception("Cannot resolve " + hostAddress);
+			try {
+				IPAddress address;
+				if (!IPAddress.TryParse(hostAddress, out address)) {
+					IPAddress[] all = Dns.GetHostAddresses(hostAddress);
+					address = null;
+					foreach (IPAddress candidate in all)
+						if (candidate.AddressFamily == AddressFamily.InterNetwork) { address = candidate; break; }
+					if (address == null) throw new Exception("Cannot resolve " + hostAddress);
+				}
+				GetOrAddPeer(new IPEndPoint(address, hostPort));
+			} catch {
+				// The bound socket is released here, since no caller ever sees this transport.
+				m_socket.Close();
+				throw;
 			}
-			GetOrAddPeer(new IPEndPoint(address, hostPort));
 		}
 	}
 
