@@ -1,12 +1,4 @@
-using BepInEx;
-using Steamworks;
-using UnityEngine;
-using HarmonyLib;
-using InControl;
-using CrawlOnline.Host;
 using CrawlOnline.UI;
-using CrawlOnline.Net;
-using CrawlOnline.Client;
 using CrawlOnline.Dev;
 
 namespace CrawlOnline
@@ -17,8 +9,6 @@ namespace CrawlOnline
     /// </summary>
     internal static class Boot
     {
-        // ---------- Runner integration ----------
-
         public static void Init()
         {
             Online.Init();

@@ -2,8 +2,6 @@ using CrawlOnline.Net;
 using CrawlOnline.Host;
 using CrawlOnline.Client;
 using System;
-using HarmonyLib;
-using InControl;
 using UnityEngine;
 using Steamworks;
 

@@ -1,5 +1,3 @@
-using BepInEx;
-using Steamworks;
 using UnityEngine;
 using HarmonyLib;
 using InControl;

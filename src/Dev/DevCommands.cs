@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using BepInEx;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using CrawlOnline.Client;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using CrawlOnline.Net;
 using CrawlOnline.Util;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using CrawlOnline.Client;
-using CrawlOnline.Host;
 using CrawlOnline.Net;
 using UnityEngine;
 
