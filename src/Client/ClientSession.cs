@@ -152,7 +152,7 @@ namespace CrawlOnline.Client
             m_out.Reset();
             m_out.U8((byte)CMsg.Hello);
             m_out.U16(2);
-            m_out.Str("0.4.1");
+            m_out.Str(Plugin.Version);
             m_out.Str(m_name);
             Transport.Send(HostPeer, m_out.Buffer, m_out.Length, true);
         }
@@ -228,10 +228,10 @@ namespace CrawlOnline.Client
                 MyPlayerSlot = mps == 255 ? -1 : mps;
             }
             // Both the protocol number and the mod string must equal what SendHello sends.
-            if (version != 2 || mod != "0.4.1")
+            if (version != 2 || mod != Plugin.Version)
             {
                 Close("Crawl Online version mismatch: host has " + mod +
-                      ", you have 0.4.1", true);
+                      ", you have " + Plugin.Version, true);
                 return;
             }
             State = States.Connected;
@@ -246,8 +246,8 @@ namespace CrawlOnline.Client
             };
             Mirror.MasterVolume = Plugin.CfgClientVolume.Value;
             Mirror.Prediction = Prediction;
-            Mirror.HiddenOwnerA = 32 + MySlot;
-            Mirror.HiddenOwnerB = 48 + MySlot;
+            Mirror.HiddenOwnerA = Host.HostCursors.BaseSlot + MySlot;
+            Mirror.HiddenOwnerB = Host.HostCursors.ArrowSlot0 + MySlot;
             LocalInput.Capturing = true;
             Plugin.Log.LogInfo("[Client] connected to " + HostName + " (mod " + mod + ")");
         }

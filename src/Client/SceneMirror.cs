@@ -153,7 +153,7 @@ namespace CrawlOnline.Client
         public SceneMirror()
         {
             Root = new GameObject("CrawlOnline Mirror");
-            Root.layer = 23;
+            Root.layer = Runner.NoPauseLayer;
             UnityEngine.Object.DontDestroyOnLoad(Root);
 
             var bgGo = new GameObject("Mirror Background");

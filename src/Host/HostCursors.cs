@@ -7,8 +7,8 @@ namespace CrawlOnline.Host {
 // under that slot so it is attributed to the client it belongs to.
 public static class HostCursors {
 	const float IdleHide = 1.5f;
-	const int BaseSlot = 32;
-	const int ArrowSlot0 = 48;
+	public const int BaseSlot = 32;
+	public const int ArrowSlot0 = 48;
 	static readonly System.Collections.Generic.Dictionary<int, Entry> s_entries = new System.Collections.Generic.Dictionary<int, Entry>();
 	sealed class Entry {
 		public GameObject Cursor;

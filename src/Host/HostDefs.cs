@@ -153,26 +153,26 @@ namespace CrawlOnline.Host
                 cs.Pending.Reset();
                 // The header is one message-kind byte followed by a 16-bit entry count at position
                 // 1, which TakePending fills in.
-                cs.Pending.U8(5);
+                cs.Pending.U8((byte)SMsg.Defs);
                 cs.Pending.U16(0); // patched when flushed
             }
             cs.Pending.U8(type);
             cs.Pending.VarU((uint)id);
             switch (type)
             {
-                case 1:
+                case (byte)DefKind.Geom:
                     m_geoms[id].Write(cs.Pending);
                     break;
-                case 2:
+                case (byte)DefKind.Texture:
                     m_textures[id].Write(cs.Pending);
                     break;
-                case 3:
+                case (byte)DefKind.Shader:
                     m_shaders[id].Write(cs.Pending, false);
                     break;
-                case 4:
+                case (byte)DefKind.Font:
                     m_fonts[id].Write(cs.Pending, false);
                     break;
-                case 5:
+                case (byte)DefKind.Clip:
                     m_clips[id].Write(cs.Pending, true);
                     break;
             }

@@ -208,7 +208,7 @@ namespace CrawlOnline.Host
             Client c = FindClient(peer);
             // Hello is handled before the client lookup so unknown peers can join. Any other type
             // from an unknown peer is ignored.
-            if (type == 1) { HandleHello(peer, c); return; }
+            if (type == (int)CMsg.Hello) { HandleHello(peer, c); return; }
             if (c == null) return;
 
             // Any message from a known client, not only input, keeps it from the 12 s timeout.
@@ -216,11 +216,11 @@ namespace CrawlOnline.Host
             c.BytesIn += len;
             c.BwInAcc += len;
 
-            switch (type)
+            switch ((CMsg)type)
             {
-                case 11: HandleInput(c); break;
-                case 4: Drop(c, "left", false); break;
-                case 13:
+                case CMsg.Input: HandleInput(c); break;
+                case CMsg.Close: Drop(c, "left", false); break;
+                case CMsg.TReq:
                     {
                         int tid = (int)m_reader.VarU();
                         // Duplicate requests are dropped while one is still queued.
@@ -233,9 +233,9 @@ namespace CrawlOnline.Host
         void HandleHello(ulong peer, Client existing)
         {
             int proto = m_reader.U16(); string mod = m_reader.Str(); string name = m_reader.Str() ?? "Player";
-            if (proto != 2 || mod != "0.4.1")
+            if (proto != 2 || mod != Plugin.Version)
             {
-                SendReject(peer, "Crawl Online version mismatch: host has 0.4.1, you have " + mod + ". Use the same version.");
+                SendReject(peer, "Crawl Online version mismatch: host has " + Plugin.Version + ", you have " + mod + ". Use the same version.");
                 return;
             }
 
@@ -289,11 +289,11 @@ namespace CrawlOnline.Host
         void SendWelcome(Client c)
         {
             m_msg.Reset();
-            m_msg.U8(2);
+            m_msg.U8((byte)SMsg.Welcome);
             m_msg.U16(2);
             m_msg.U8(c.Slot);
             m_msg.Str(HostName);
-            m_msg.Str("0.4.1");
+            m_msg.Str(Plugin.Version);
             // 255 stands for spectator.
             m_msg.U8(c.PlayerSlot >= 0 ? c.PlayerSlot : 255);
             Transport.Send(c.Peer, m_msg.Buffer, m_msg.Length, true);
@@ -303,7 +303,7 @@ namespace CrawlOnline.Host
         {
             Info("rejected " + Transport.DescribePeer(peer) + ": " + reason);
             m_msg.Reset();
-            m_msg.U8(3);
+            m_msg.U8((byte)SMsg.Reject);
             m_msg.Str(reason);
             Transport.Send(peer, m_msg.Buffer, m_msg.Length, true);
         }
@@ -439,7 +439,7 @@ namespace CrawlOnline.Host
             if (notify)
             {
                 // The notice is sent before ClosePeer closes the peer.
-                m_msg.Reset(); m_msg.U8(4); m_msg.Str(reason);
+                m_msg.Reset(); m_msg.U8((byte)SMsg.Closing); m_msg.Str(reason);
                 Transport.Send(c.Peer, m_msg.Buffer, m_msg.Length, true);
             }
             for (int i = 0; i < c.Pads.Length; i++)
@@ -533,7 +533,7 @@ namespace CrawlOnline.Host
         void BeginPacket(Client c, float now)
         {
             m_pkt.Reset();
-            m_pkt.U8(10);
+            m_pkt.U8((byte)SMsg.Snap);
             m_pkt.U32(c.NextSeq);
             m_pkt.U32((uint)Capture.Tick);
             m_pkt.U32((uint)(now * 1000));
@@ -706,7 +706,7 @@ namespace CrawlOnline.Host
                             // Ensured before the record is written, so the descriptor is pending
                             // when TakePending runs for this tick or for a reliable record.
                             Capture.Defs.Ensure(c.Defs, (byte)tag, id);
-                            if ((byte)tag == 2) PushDynamicTexture(c, id);
+                            if ((byte)tag == (byte)DefKind.Texture) PushDynamicTexture(c, id);
                         }
 
                     m_rec.Reset();
@@ -802,7 +802,7 @@ namespace CrawlOnline.Host
             {
                 int take = Math.Min(204800, bytes.Length - offset);
                 ByteWriter w = new ByteWriter(take + 32);
-                w.U8(14);
+                w.U8((byte)SMsg.TDef);
                 w.VarU((uint)id);
                 w.U8(tex != null ? (int)tex.filterMode : 0);
                 w.U8(tex != null ? (int)tex.wrapMode : 0);
@@ -825,7 +825,7 @@ namespace CrawlOnline.Host
 
             m_msg.Reset();
             // The tick is included because this message has no snapshot header.
-            m_msg.U8(7);
+            m_msg.U8((byte)SMsg.ForceFull);
             m_msg.U32((uint)Capture.Tick);
             m_msg.Bytes(m_rec.Buffer, 0, m_rec.Length);
             Transport.Send(c.Peer, m_msg.Buffer, m_msg.Length, true);
@@ -862,7 +862,7 @@ namespace CrawlOnline.Host
                 if (!p.VibDirty && !(sweep && nonzero)) continue;
                 p.VibDirty = false;
                 m_msg.Reset();
-                m_msg.U8(12);
+                m_msg.U8((byte)SMsg.Vibrate);
                 m_msg.U8(i);
                 m_msg.F32(p.VibLeft);
                 m_msg.F32(p.VibRight);
@@ -876,7 +876,7 @@ namespace CrawlOnline.Host
             m_rosterDirty = false;
             m_nextRoster = now + 2f;
             m_msg.Reset();
-            m_msg.U8(6);
+            m_msg.U8((byte)SMsg.Roster);
             m_msg.Str(HostName);
             // The count matches the loop below, which writes one entry per non-null client.
             m_msg.U8(ClientCount);

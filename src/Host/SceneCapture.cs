@@ -318,7 +318,7 @@ namespace CrawlOnline.Host
                     byte tc = FxCodec.TypeCode(fi.FieldType);
                     // For these four type codes a null value still goes to WriteValue, so the
                     // codec must encode null itself. Every other null becomes a lone 0 byte.
-                    if (v == null && tc != 11 && tc != 12 && tc != 13 && tc != 5)
+                    if (v == null && tc != FxCodec.TShader && tc != FxCodec.TTexture && tc != FxCodec.TFloatArray && tc != FxCodec.TString)
                     {
                         tc = 0;
                     }

@@ -205,7 +205,7 @@ namespace CrawlOnline.UI {
 
         private static void JoinEntry(LobbyEntry e) {
             if (!e.Compatible) {
-                ShowError("This game runs Crawl Online " + e.Version + ", you have 0.4.1. Everybody needs the same version.");
+                ShowError("This game runs Crawl Online " + e.Version + ", you have " + Plugin.Version + ". Everybody needs the same version.");
                 return;
             }
             if (e.Full) { ShowError("This lobby is full."); return; }

@@ -101,7 +101,7 @@ namespace CrawlOnline.UI
 
             // The id must stay the same every frame so Unity keeps the window's state and focus.
             int id = 3082;
-            s_window = GUILayout.Window(id, s_window, DrawWindow, "Crawl Online 0.4.1   [" + Plugin.CfgOverlayKey.Value + "]");
+            s_window = GUILayout.Window(id, s_window, DrawWindow, "Crawl Online " + Plugin.Version + "   [" + Plugin.CfgOverlayKey.Value + "]");
             GUI.matrix = prev;
         }
 
