@@ -66,8 +66,8 @@ namespace CrawlOnline
                 && UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "SceneMenuMain")
             {
                 s_commandLineChecked = true;
-                var slobby = SteamLobby.LobbyFromCommandLine();
-                if (slobby != 0) { JoinSteamLobby(slobby); }
+                var lobbyId = SteamLobby.LobbyFromCommandLine();
+                if (lobbyId != 0) { JoinSteamLobby(lobbyId); }
             }
 
             // The action is cleared before it runs, so it runs only once even if it throws, and a

@@ -346,13 +346,13 @@ namespace CrawlOnline
     }
 
     [HarmonyPatch(typeof(UnityEngine.SceneManagement.SceneManager), "LoadScene", new Type[] { typeof(string) })]
-    internal static class Patch_SceneManager_LoadSceneName1
+    internal static class Patch_SceneManager_LoadSceneNameOnly
     {
         private static bool Prefix() { return !ClientStage.Active; }
     }
 
     [HarmonyPatch(typeof(UnityEngine.SceneManagement.SceneManager), "LoadScene", new Type[] { typeof(int) })]
-    internal static class Patch_SceneManager_LoadSceneIndex1
+    internal static class Patch_SceneManager_LoadSceneIndexOnly
     {
         private static bool Prefix() { return !ClientStage.Active; }
     }

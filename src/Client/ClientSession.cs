@@ -191,8 +191,8 @@ namespace CrawlOnline.Client
                 case SMsg.ForceFull:
                     if (Mirror != null)
                     {
-                        int count = (int)m_reader.U32();
-                        Mirror.ReadRecords(m_reader, count);
+                        int tick = (int)m_reader.U32();
+                        Mirror.ReadRecords(m_reader, tick);
                     }
                     break;
                 case SMsg.Roster:
@@ -246,8 +246,8 @@ namespace CrawlOnline.Client
             };
             Mirror.MasterVolume = Plugin.CfgClientVolume.Value;
             Mirror.Prediction = Prediction;
-            Mirror.HiddenOwnerA = Host.HostCursors.BaseSlot + MySlot;
-            Mirror.HiddenOwnerB = Host.HostCursors.ArrowSlot0 + MySlot;
+            Mirror.HiddenOwnerA = Host.HostCursors.CursorBaseSlot + MySlot;
+            Mirror.HiddenOwnerB = Host.HostCursors.ArrowBaseSlot + MySlot;
             LocalInput.Capturing = true;
             Plugin.Log.LogInfo("[Client] connected to " + HostName + " (mod " + mod + ")");
         }
@@ -451,8 +451,8 @@ namespace CrawlOnline.Client
                 }
                 m_out.U8(i);
                 // Bit 0 marks slots 4 and up, and bit 1 marks slot 4 driven by the mouse.
-                int ds = (i >= 4 ? 1 : 0) | (i == 4 && LocalInput.MouseMode ? 2 : 0);
-                m_out.U8(ds);
+                int flags = (i >= 4 ? 1 : 0) | (i == 4 && LocalInput.MouseMode ? 2 : 0);
+                m_out.U8(flags);
                 m_out.U8(s.Buttons);
                 // Signed byte in -127..127, the same rounding as ClientPrediction.Quantize.
                 m_out.U8(unchecked((byte)(sbyte)Mathf.Clamp(Mathf.RoundToInt(s.X * 127f), -127, 127)));

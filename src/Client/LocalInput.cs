@@ -71,7 +71,7 @@ namespace CrawlOnline.Client
                 // Only the low 7 pad bits are taken, leaving bit 128 free for Escape.
                 int raw = c.m_input.Value & 0x7F;
                 Vector2 ax = c.m_axes;
-                int mp = 0;
+                int mousePressed = 0;
                 // Slot 4 also carries the keyboard and mouse: Escape as 128 and the left, right
                 // and middle buttons as 16, 32 and 64. Any of its low four bits hands the cursor
                 // back to the controller.
@@ -84,16 +84,16 @@ namespace CrawlOnline.Client
                         if (Input.GetMouseButton(0)) { raw |= 16; }
                         if (Input.GetMouseButton(1)) { raw |= 32; }
                         if (Input.GetMouseButton(2)) { raw |= 64; }
-                        if (Input.GetMouseButtonDown(0)) { mp |= 16; }
-                        if (Input.GetMouseButtonDown(1)) { mp |= 32; }
-                        if (Input.GetMouseButtonDown(2)) { mp |= 64; }
-                        if (mp != 0) { MouseMode = true; MouseMovedAt = Time.realtimeSinceStartup; }
+                        if (Input.GetMouseButtonDown(0)) { mousePressed |= 16; }
+                        if (Input.GetMouseButtonDown(1)) { mousePressed |= 32; }
+                        if (Input.GetMouseButtonDown(2)) { mousePressed |= 64; }
+                        if (mousePressed != 0) { MouseMode = true; MouseMovedAt = Time.realtimeSinceStartup; }
                     }
                 }
                 if (Suppress) { raw = 0; ax = Vector2.zero; }
                 var s = Slots[j];
-                // Here & binds tighter than |, so this is (down & 0x70) | mp.
-                int pressed = Suppress ? 0 : c.m_inputDown.Value & 0x70 | mp;
+                // Here & binds tighter than |, so this is (down & 0x70) | mousePressed.
+                int pressed = Suppress ? 0 : c.m_inputDown.Value & 0x70 | mousePressed;
                 // Edges are bits newly held, plus bits pressed this frame but already released.
                 // For example, a click that goes down and up between two updates gives raw 0 and
                 // pressed 16, and still counts once.

@@ -59,9 +59,9 @@ namespace CrawlOnline.Dev
             var renderers = UnityEngine.Object.FindObjectsOfType(typeof(Renderer)) as Renderer[];
             double findMs = sw.Elapsed.TotalMilliseconds;
             sw = Stopwatch.StartNew();
-            var mesh = UnityEngine.Object.FindObjectsOfType(typeof(MeshRenderer)) as MeshRenderer[];
+            var meshRenderers = UnityEngine.Object.FindObjectsOfType(typeof(MeshRenderer)) as MeshRenderer[];
             double findMeshMs = sw.Elapsed.TotalMilliseconds;
-            sb.AppendLine("Renderers: " + renderers.Length + " (find " + findMs.ToString("F2") + "ms), MeshRenderers: " + mesh.Length + " (find " + findMeshMs.ToString("F2") + "ms)");
+            sb.AppendLine("Renderers: " + renderers.Length + " (find " + findMs.ToString("F2") + "ms), MeshRenderers: " + meshRenderers.Length + " (find " + findMeshMs.ToString("F2") + "ms)");
 
             var perType = new Dictionary<string, int>();
             var perLayer = new Dictionary<int, int>();
@@ -71,7 +71,7 @@ namespace CrawlOnline.Dev
             var distinctTex = new Dictionary<string, string>();
             var uniqueMatIds = new HashSet<int>();
             int instanceMats = 0;
-            var sq = new MaterialPropertyBlock();
+            var block = new MaterialPropertyBlock();
             var propKeys = new Dictionary<string, int>();
             // This first pass only reads the properties culling depends on, so iterMs leaves out
             // the dictionary bookkeeping of the second pass.
@@ -117,7 +117,7 @@ namespace CrawlOnline.Dev
                     // Unity adds this suffix to a material it cloned for a single renderer.
                     if (m.name.EndsWith("(Instance)")) instanceMats++;
                     string shader = m.shader != null ? m.shader.name : "null";
-                    int sc0; distinctMats.TryGetValue(shader, out sc0); distinctMats[shader] = sc0 + 1;
+                    int sc; distinctMats.TryGetValue(shader, out sc); distinctMats[shader] = sc + 1;
                     foreach (var pn in new[] { "_MainTex", "_ColorRamp" })
                     {
                         if (!m.HasProperty(pn)) continue;
@@ -131,15 +131,15 @@ namespace CrawlOnline.Dev
                 }
                 // One block is reused for every renderer to avoid an allocation each time, since
                 // reading into it replaces the previous renderer's values.
-                r.GetPropertyBlock(sq);
-                if (!sq.isEmpty)
+                r.GetPropertyBlock(block);
+                if (!block.isEmpty)
                 {
                     propBlockNonEmpty++;
                     foreach (var pk in KnownProps)
                     {
                         // A property explicitly set to zero looks the same as an unset one here
                         // and is not counted.
-                        if (sq.GetVector(pk) != Vector4.zero) { int cc; propKeys.TryGetValue(pk, out cc); propKeys[pk] = cc + 1; }
+                        if (block.GetVector(pk) != Vector4.zero) { int cc; propKeys.TryGetValue(pk, out cc); propKeys[pk] = cc + 1; }
                     }
                 }
             }

@@ -7,8 +7,8 @@ namespace CrawlOnline.Host {
 // under that slot so it is attributed to the client it belongs to.
 public static class HostCursors {
 	const float IdleHide = 1.5f;
-	public const int BaseSlot = 32;
-	public const int ArrowSlot0 = 48;
+	public const int CursorBaseSlot = 32;
+	public const int ArrowBaseSlot = 48;
 	static readonly System.Collections.Generic.Dictionary<int, Entry> s_entries = new System.Collections.Generic.Dictionary<int, Entry>();
 	sealed class Entry {
 		public GameObject Cursor;
@@ -54,7 +54,7 @@ public static class HostCursors {
 				e.Cursor = Object.Instantiate(cursorPrefab) as GameObject;
 				e.Cursor.name = "Online Cursor " + c.Name;
 				Object.DontDestroyOnLoad(e.Cursor);
-				SceneCapture.OwnerOverrides[e.Cursor.GetInstanceID()] = BaseSlot + i;
+				SceneCapture.OwnerOverrides[e.Cursor.GetInstanceID()] = CursorBaseSlot + i;
 				e.CursorSprites = e.Cursor.GetComponentsInChildren<exSprite>(true);
 				e.Color = new Color(-1, -1, -1, -1);
 			}
@@ -90,7 +90,7 @@ public static class HostCursors {
 			Object.DontDestroyOnLoad(go);
 			e.Arrow = go.GetComponent<exSprite>();
 			if (e.Arrow == null) { Object.Destroy(go); return; }
-			SceneCapture.OwnerOverrides[go.GetInstanceID()] = ArrowSlot0 + slot;
+			SceneCapture.OwnerOverrides[go.GetInstanceID()] = ArrowBaseSlot + slot;
 		}
 		Transform t = e.Arrow.transform;
 		if (!e.Arrow.gameObject.activeSelf) e.Arrow.gameObject.SetActive(true);

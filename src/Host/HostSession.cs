@@ -267,8 +267,8 @@ namespace CrawlOnline.Host
         {
             // Guests get at most players 1..3. If the game allows only one player, every guest is
             // a spectator.
-            int answer = Mathf.Min(4, SystemPlayers.GetMaxPlayers());
-            for (int p = 1; p < answer; p++)
+            int maxPlayers = Mathf.Min(4, SystemPlayers.GetMaxPlayers());
+            for (int p = 1; p < maxPlayers; p++)
             {
                 bool taken = false;
                 foreach (Client c in Clients)
@@ -466,18 +466,18 @@ namespace CrawlOnline.Host
             if (deviceIndex < 0 || deviceIndex > 3) return;
             try
             {
-                SystemPlayers it = Singleton<SystemPlayers>.m_instance;
-                if (it == null) return;
+                SystemPlayers players = Singleton<SystemPlayers>.m_instance;
+                if (players == null) return;
                 PlayerData data = SystemPlayers.GetPlayerWithController((eController)deviceIndex);
                 if (data == null) return;
                 if (SystemMain.GetIsGameLevel())
                 {
-                    it.DropOut(data.Id);
+                    players.DropOut(data.Id);
                     Plugin.Log.LogInfo("[Host] player " + data.Id + " handed to a bot");
                 }
                 else
                 {
-                    it.UnassignPlayer(data.Id);
+                    players.UnassignPlayer(data.Id);
                     Plugin.Log.LogInfo("[Host] player " + data.Id + " unassigned");
                 }
             }

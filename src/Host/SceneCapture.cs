@@ -765,17 +765,17 @@ namespace CrawlOnline.Host
             if (fc) e.Mark(4, Tick);
 
             // matrices
-            int mi2 = 0; bool mc = false;
+            int mi = 0; bool mc = false;
             for (int i = 0; i < m_matrixIds.Length; i++)
             {
                 if (!has[ai]) { ai++; continue; }
                 Matrix4x4 mx = m.GetMatrix(m_matrixIds[i]);
-                if (mi2 >= st.MatrixCount || st.MatrixIdx[mi2] != i || st.MatrixVal[mi2] != mx) mc = true;
-                st.MatrixIdx[mi2] = (byte)i; st.MatrixVal[mi2] = mx; mi2++;
+                if (mi >= st.MatrixCount || st.MatrixIdx[mi] != i || st.MatrixVal[mi] != mx) mc = true;
+                st.MatrixIdx[mi] = (byte)i; st.MatrixVal[mi] = mx; mi++;
                 ai++;
             }
-            if (mi2 != st.MatrixCount) mc = true;
-            st.MatrixCount = mi2;
+            if (mi != st.MatrixCount) mc = true;
+            st.MatrixCount = mi;
             if (mc) e.Mark(5, Tick);
         }
 

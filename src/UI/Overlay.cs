@@ -286,10 +286,10 @@ namespace CrawlOnline.UI
                 GUILayout.EndHorizontal();
             }
             GUILayout.Label("Remote players join like local ones: press a button on the character select screen.", s_small);
-            var capProbe = h.Capture;
-            GUILayout.Label("entities " + capProbe.EntityCount + ", visible sprites " + capProbe.VisibleRenderers
-                + ", meshes " + capProbe.Defs.GeomCount
-                + ", capture " + capProbe.LastCaptureMs.ToString("F2") + " ms", s_small);
+            var capture = h.Capture;
+            GUILayout.Label("entities " + capture.EntityCount + ", visible sprites " + capture.VisibleRenderers
+                + ", meshes " + capture.Defs.GeomCount
+                + ", capture " + capture.LastCaptureMs.ToString("F2") + " ms", s_small);
             GUILayout.Space(6);
             if (GUILayout.Button("Stop hosting", GUILayout.Height(28))) Online.Stop("host stopped the session");
         }

@@ -170,8 +170,8 @@ namespace CrawlOnline.UI
             float sz = 360 * k * (0.3f + 0.7f * grow);
             // Frames are laid out row by row from the top-left, but UV y starts at the bottom,
             // hence the flip. Frame 7 (column 2, row 1) gives x = 0.4, y = 0.6.
-            var info = new Rect((frame % 5) / 5f, 1f - (frame / 5 + 1) / 5f, 0.2f, 0.2f);
-            GUI.DrawTextureWithTexCoords(new Rect(w * 0.5f - sz * 0.5f, oy + 430 * k - sz * 0.5f, sz, sz), s_logo, info);
+            var uv = new Rect((frame % 5) / 5f, 1f - (frame / 5 + 1) / 5f, 0.2f, 0.2f);
+            GUI.DrawTextureWithTexCoords(new Rect(w * 0.5f - sz * 0.5f, oy + 430 * k - sz * 0.5f, sz, sz), s_logo, uv);
 
             // The wordmark is revealed after a beat, then the two lines under it.
             int printed = (int)Mathf.Max(0f, (t - 0.45f) / 0.06f);
