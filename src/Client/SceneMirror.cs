@@ -301,7 +301,7 @@ namespace CrawlOnline.Client
                         m_clips.Remove(id);
                         break;
                     default:
-                        throw new System.FormatException("unknown def type " + type);
+                        throw new FormatException("unknown def type " + type);
                 }
             }
         }
@@ -314,7 +314,7 @@ namespace CrawlOnline.Client
                 int id = (int)(head >> 3);
                 int kind = (int)(head & 7u);
                 uint mask = r.VarU();
-                if (kind > 4) throw new System.FormatException("bad entity kind " + kind);
+                if (kind > 4) throw new FormatException("bad entity kind " + kind);
 
                 if ((mask & 1u) != 0)
                 {
@@ -371,7 +371,7 @@ namespace CrawlOnline.Client
             byte[] buf;
             if (!m_texIncoming.TryGetValue(id, out buf) || buf.Length != total) { buf = new byte[total]; m_texIncoming[id] = buf; }
             int n = r.Remaining;
-            if (off + n > total) throw new System.FormatException("texture chunk out of range");
+            if (off + n > total) throw new FormatException("texture chunk out of range");
             r.Bytes(buf, off, n);
             if (off + n < total) return;
             m_texIncoming.Remove(id);

@@ -136,12 +136,12 @@ namespace CrawlOnline.Dev
             });
             Register("timescale", a => Time.timeScale = float.Parse(a[1], CultureInfo.InvariantCulture));
             Register("stop", a => Online.Stop("dev command"));
-            Register("menu", a => global::CrawlOnline.UI.Overlay.Toggle());
+            Register("menu", a => UI.Overlay.Toggle());
 
             // Force sequencing for headless captures. These bypass the overlay --
             // minimising during a capture drops the backbuffer to black.
             Register("toselect", a =>
-                global::CrawlOnline.UI.OnlineMenu.ContinueToCharacterSelect());
+                UI.OnlineMenu.ContinueToCharacterSelect());
             // Join but do not auto-start (the "detailed lobby" wait):
             //   join 127.0.0.1 17777
             Register("join", a => Online.JoinUdp(
@@ -203,7 +203,7 @@ namespace CrawlOnline.Dev
 
         private static void MatDump(string prop)
         {
-            var sb = new System.Text.StringBuilder("matdump " + prop + "\n");
+            var sb = new StringBuilder("matdump " + prop + "\n");
             Renderer[] rs = (Renderer[])Object.FindObjectsOfType(typeof(Renderer));
             foreach (Renderer r in rs) {
                 // Only enabled renderers that some camera currently sees are listed.

@@ -9,7 +9,7 @@ public static class HostCursors {
 	const float IdleHide = 1.5f;
 	public const int CursorBaseSlot = 32;
 	public const int ArrowBaseSlot = 48;
-	static readonly System.Collections.Generic.Dictionary<int, Entry> s_entries = new System.Collections.Generic.Dictionary<int, Entry>();
+	static readonly Dictionary<int, Entry> s_entries = new Dictionary<int, Entry>();
 	sealed class Entry {
 		public GameObject Cursor;
 		public exSprite[] CursorSprites;
@@ -51,7 +51,7 @@ public static class HostCursors {
 			}
 
 			if (e.Cursor == null) {
-				e.Cursor = Object.Instantiate(cursorPrefab) as GameObject;
+				e.Cursor = Object.Instantiate(cursorPrefab);
 				e.Cursor.name = "Online Cursor " + c.Name;
 				Object.DontDestroyOnLoad(e.Cursor);
 				SceneCapture.OwnerOverrides[e.Cursor.GetInstanceID()] = CursorBaseSlot + i;
@@ -86,7 +86,7 @@ public static class HostCursors {
 			return;
 		}
 		if (e.Arrow == null) {
-			GameObject go = Object.Instantiate(prefab) as GameObject;
+			GameObject go = Object.Instantiate(prefab);
 			Object.DontDestroyOnLoad(go);
 			e.Arrow = go.GetComponent<exSprite>();
 			if (e.Arrow == null) { Object.Destroy(go); return; }
@@ -110,7 +110,7 @@ public static class HostCursors {
 		Entry e;
 		if (!s_entries.TryGetValue(slot, out e)) s_entries[slot] = e = new Entry();
 		if (e.Cursor == null) {
-			e.Cursor = Object.Instantiate(prefab) as GameObject;
+			e.Cursor = Object.Instantiate(prefab);
 			Object.DontDestroyOnLoad(e.Cursor);
 			e.CursorSprites = e.Cursor.GetComponentsInChildren<exSprite>(true);
 		}

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using InControl;
 using UnityEngine;
 
@@ -243,13 +245,13 @@ namespace CrawlOnline.Host
     // a placeholder, and virtual pads are placed into free slots.
     public static class DeviceView
     {
-        private static readonly System.Collections.Generic.List<InputDevice> s_slots
-            = new System.Collections.Generic.List<InputDevice>();
-        private static readonly System.Collections.Generic.List<NetGamepad> s_virtual
-            = new System.Collections.Generic.List<NetGamepad>();
-        private static System.Collections.ObjectModel.ReadOnlyCollection<InputDevice> s_view;
+        private static readonly List<InputDevice> s_slots
+            = new List<InputDevice>();
+        private static readonly List<NetGamepad> s_virtual
+            = new List<NetGamepad>();
+        private static ReadOnlyCollection<InputDevice> s_view;
 
-        public static System.Collections.Generic.IList<NetGamepad> Virtual => s_virtual;
+        public static IList<NetGamepad> Virtual => s_virtual;
 
         /// <summary>
         /// A shared placeholder fills vacated slots so that the devices after it keep their
@@ -266,7 +268,7 @@ namespace CrawlOnline.Host
             s_slots.AddRange(InputManager.devices);
             // The view wraps s_slots directly, so later slot edits show through without
             // reassigning InputManager.Devices.
-            s_view = new System.Collections.ObjectModel.ReadOnlyCollection<InputDevice>(s_slots);
+            s_view = new ReadOnlyCollection<InputDevice>(s_slots);
             InputManager.Devices = s_view;
             Active = true;
             Plugin.Log.LogInfo("[Input] device view active, " + s_slots.Count
@@ -283,7 +285,7 @@ namespace CrawlOnline.Host
             s_virtual.Clear();
             s_slots.Clear();
             // Restores a fresh view over the live device list. Virtual pads are detached first.
-            InputManager.Devices = new System.Collections.ObjectModel.ReadOnlyCollection<InputDevice>(InputManager.devices);
+            InputManager.Devices = new ReadOnlyCollection<InputDevice>(InputManager.devices);
             Active = false;
         }
 
@@ -321,7 +323,7 @@ namespace CrawlOnline.Host
             // Refresh each pad's index, which is -1 if the pad is no longer in the slot list.
             for (int i = 0; i < s_virtual.Count; ++i)
             {
-                s_virtual[i].DeviceIndex = s_slots.IndexOf((InputDevice)s_virtual[i]);
+                s_virtual[i].DeviceIndex = s_slots.IndexOf(s_virtual[i]);
             }
         }
 
@@ -346,7 +348,7 @@ namespace CrawlOnline.Host
         public static void RemoveVirtual(NetGamepad g)
         {
             s_virtual.Remove(g);
-            int idx = s_slots.IndexOf((InputDevice)g);
+            int idx = s_slots.IndexOf(g);
             if (idx >= 0)
             {
                 s_slots[idx] = s_placeholder;

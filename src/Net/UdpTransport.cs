@@ -65,7 +65,7 @@ public sealed class UdpTransport : ITransport {
 	readonly Dictionary<string, ulong> m_peerByEndpoint = new Dictionary<string, ulong>();
 	ulong m_nextPeerId = 1;
 
-	UdpTransport.Peer GetOrAddPeer(EndPoint ep) {
+	Peer GetOrAddPeer(EndPoint ep) {
 		string key = ep.ToString();
 		ulong id;
 		if (m_peerByEndpoint.TryGetValue(key, out id)) return m_peers[id];
@@ -80,7 +80,7 @@ public sealed class UdpTransport : ITransport {
 	// between datagrams queued in the same `Poll()`, so reordering here is stronger than a real link.
 	public static float SimLatencyMs, SimJitterMs, SimLossPercent;
 	readonly List<Delayed> m_delayed = new List<Delayed>();
-	readonly System.Random m_simRandom = new System.Random();
+	readonly Random m_simRandom = new Random();
 
 	public void Poll(PacketHandler onReceive) {
 		if (m_closed) return;
@@ -169,7 +169,7 @@ public sealed class UdpTransport : ITransport {
 		int len = n - 4;
 		if ((flags & FragBegin) != 0) p.AssemblyLen = 0;
 		if (p.AssemblyLen + len > p.Assembly.Length) {
-			byte[] grown = new byte[System.Math.Max(p.Assembly.Length * 2, p.AssemblyLen + len)];
+			byte[] grown = new byte[Math.Max(p.Assembly.Length * 2, p.AssemblyLen + len)];
 			Buffer.BlockCopy(p.Assembly, 0, grown, 0, p.AssemblyLen);
 			p.Assembly = grown;
 		}
@@ -233,7 +233,7 @@ public sealed class UdpTransport : ITransport {
 		int sent = 0;
 		bool first = true;
 		do {
-			int len = System.Math.Min(FragmentSize, length - sent);
+			int len = Math.Min(FragmentSize, length - sent);
 			byte[] pkt = new byte[len + 4];
 			ushort seq = p.NextSendSeq++;
 			pkt[0] = PktReliable;

@@ -6,7 +6,6 @@ using CrawlOnline.Net;
 using Steamworks;
 
 using Object = UnityEngine.Object;
-using Component = UnityEngine.Component;
 
 namespace CrawlOnline.UI {
 
@@ -391,7 +390,7 @@ namespace CrawlOnline.UI {
         /// of the screen, sized and colored like the original build number.</summary>
         private static void UpdatePanel() {
             bool show = Online.IsHost && s_item != null && s_mainMenu != null
-                && ((Component)s_mainMenu).gameObject.activeInHierarchy;
+                && s_mainMenu.gameObject.activeInHierarchy;
             if (!show) {
                 if (s_panel != null) s_panel.gameObject.SetActive(false);
                 return;
@@ -402,7 +401,7 @@ namespace CrawlOnline.UI {
                 MenuBuildNumber build = Object.FindObjectOfType(typeof(MenuBuildNumber)) as MenuBuildNumber;
                 TextMesh src = build != null ? build.GetComponentInChildren<TextMesh>() : null;
                 if (src == null) return;
-                GameObject copy = Object.Instantiate(src.gameObject) as GameObject;
+                GameObject copy = Object.Instantiate(src.gameObject);
                 // Copied behaviours are removed at once so that only this code sets the copy's
                 // text.
                 foreach (MonoBehaviour mb in copy.GetComponentsInChildren<MonoBehaviour>(true))
