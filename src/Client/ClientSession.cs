@@ -419,7 +419,6 @@ namespace CrawlOnline.Client
             // changed input goes out at most every 4 ms, unchanged input as a 60 Hz
             // keepalive; an overrun transport queue skips keepalives (changes still go)
             bool changed = LocalInput.Changed;
-            // Changed input may go every 4 ms, unchanged input at most every 1/60 s.
             float gap = changed ? 0.004f : 1f / 60f;
             if (now - m_lastSend < gap)
             {

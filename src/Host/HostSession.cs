@@ -754,8 +754,6 @@ namespace CrawlOnline.Host
 
             // Descriptors go first (reliable), ahead of the snapshots that use them.
             ByteWriter defs;
-            // Descriptors are sent reliably before the unreliable datagrams, so a guest has them
-            // when records refer to them.
             if (Capture.Defs.TakePending(c.Defs, out defs))
             {
                 Transport.Send(c.Peer, defs.Buffer, defs.Length, true);
